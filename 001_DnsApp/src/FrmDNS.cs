@@ -30,8 +30,8 @@ namespace DnsApp
 			this.Text = Service.ProgramName + " (Debug)";
 			// The list is sized to the form before it is first shown.
 			this.FrmDNS_Resize(null, null);
-			LVItem.FillCombo(this.CboDnsServers);
 			Helper.MainProgramName = "DNSApp";
+			LVItem.FillCombo(this.CboDnsServers);
 			// The saved index must be within the combo items that FillCombo just added, or setting
 			// SelectedIndex throws. A stored flag that is not "True" or "False" makes bool.Parse
 			// throw as well.

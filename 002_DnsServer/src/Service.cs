@@ -883,7 +883,7 @@ namespace DnsServer
             BullShitReplyTestTime = DateTime.Now;
             // A lookup for a name that should not exist shows whether upstream answers every name;
             // any IP returned is remembered to spot fake replies.
-            BullShitReplyIP = SafeGetIP(DNSHelper.CorruptValue("somebullshitname") + ".com", ServerIP, ServerPort).IP;
+            BullShitReplyIP = SafeGetIP(Helper.CorruptValue("somebullshitname") + ".com", ServerIP, ServerPort).IP;
             int num2 = 0;
             Dictionary<string, Lookup> dictionary = new Dictionary<string, Lookup>();
             if (CacheLookup == null)
@@ -1148,7 +1148,7 @@ namespace DnsServer
             if (span2.TotalMinutes > 60.0)
             {
                 BullShitReplyTestTime = DateTime.Now;
-                BullShitReplyIP = SafeGetIP(DNSHelper.CorruptValue("somebullshitname") + ".com", ServerIP, ServerPort).IP;
+                BullShitReplyIP = SafeGetIP(Helper.CorruptValue("somebullshitname") + ".com", ServerIP, ServerPort).IP;
             }
             lock (CacheLookup)
             {

@@ -108,7 +108,7 @@ namespace DnsServer
 						{
 							string Host2 = "Unknown_" + IpRequested.Replace(".", "-");
 							SessionTCP = new Session(Client.Client.RemoteEndPoint, "", IpRequested, "", Host2, SessionState.R_Done, ProcessName, MachineName, UseMySubDomain, 0);
-							Common.WhoJsonItem Item2 = Common.WhoisServer.GetWhois(IpRequested, "", out RequestFrom);
+							Common.WhoJsonItem Item2 = Common.WhoisServer.GetWhois(IpRequested, "", ref RequestFrom, false);
 							Service.BindWhoisToSession(Item2, SessionTCP);
 							SetTCPRulesAction(SessionTCP);
 							http += Host2 + "/Unknown/" + SessionTCP.Rule + "/" + SessionTCP.CountryCode + "/" + SessionTCP.Whois.Replace("/", "") + "/" + SessionTCP.ASN + "/" + SessionTCP.Mode + "</html>";
@@ -212,8 +212,8 @@ namespace DnsServer
 				// if time action by whois or time then allow or redirect the session
 				if (SessionTCP.TimeAction == ScheduleActions.Whois || SessionTCP.TimeAction == ScheduleActions.Time) TimeRedirection = true;
 				// 1/12/2020 - in case of Whois redirection
-				if (SessionTCP.HostRequested.Length > 0) SessionTCP.Rule = DNSHelper.GetTPLRule(SessionTCP.HostRequested, SessionTCP.IPResponse, SessionTCP.MachineName, out SessionTCP.ToolTips, TimeRedirection);
-				else SessionTCP.Rule = DNSHelper.GetTPLRule(SessionTCP.HostResponse, SessionTCP.IPRequested, SessionTCP.MachineName, out SessionTCP.ToolTips, TimeRedirection);
+				if (SessionTCP.HostRequested.Length > 0) SessionTCP.Rule = DNSHelper.GetTPLRule(SessionTCP.HostRequested, SessionTCP.IPResponse, SessionTCP.MachineName, ref SessionTCP.ToolTips, TimeRedirection);
+				else SessionTCP.Rule = DNSHelper.GetTPLRule(SessionTCP.HostResponse, SessionTCP.IPRequested, SessionTCP.MachineName, ref SessionTCP.ToolTips, TimeRedirection);
 				if (SessionTCP.TimeAction == ScheduleActions.Allow || SessionTCP.Rule == Rules.Allow)
 				{
 					// if time or rule allows and the mode is a block or regex redirect then clear it (since TCP-DNS was used in the request)
@@ -267,12 +267,12 @@ namespace DnsServer
 			L.ErrorMessage = lookup.ErrorMessage;
 			L.Host = lookup.Host;
 			string RequestFrom = "";
-			Common.WhoJsonItem Item = Common.WhoisServer.GetWhois(IP, L.Host, out RequestFrom);
+			Common.WhoJsonItem Item = Common.WhoisServer.GetWhois(IP, L.Host, ref RequestFrom, false);
 			L.Whois = Item.Whois;
 			L.ASN = Item.ASN;
 			L.Mode = Item.Mode;
 			L.CountryCode = Item.Country;
-			if (L.Host.Length > 0) Service.AddCacheLookupRerverse(IP, L.Host, Item.Whois, Item.ASN, Item.Mode, Item.Country);
+			if (L.Host.Length > 0) Service.AddCacheLookupRerverse(IP, L.Host, Item.Whois, Item.ASN, Item.Mode, Item.Country, true, false, null);
 			return L;
 		}
 		static private Service.Lookup LookupIP(string Host, ref bool Hit, ref bool FakeChromeLookup)
@@ -284,7 +284,7 @@ namespace DnsServer
 			if (ForceIP.Length > 0)
 			{
 				Hit = true;
-				Common.WhoJsonItem Item5 = Common.WhoisServer.GetWhois(ForceIP, Host, out Country, false);
+				Common.WhoJsonItem Item5 = Common.WhoisServer.GetWhois(ForceIP, Host, ref Country, false);
 				return new Service.Lookup(ForceIP, "", Host, Item5.Whois, Item5.ASN, Item5.Mode, LookupTypes.None, Item5.Country);
 			}
 			Service.Lookup L = Service.GetCacheLookup(Host);
@@ -306,8 +306,8 @@ namespace DnsServer
 					return new Service.Lookup(lookup.IP, Host);
 				}
 				Country = CountryCodes.GetCountry(lookup.IP, Host);
-				Common.WhoJsonItem Item = Common.WhoisServer.GetWhois(lookup.IP, Host, out Country, false);
-				Service.AddCacheLookup(lookup, LookupTypes.IP, Item.Whois, Item.ASN, Item.Mode, Country);
+				Common.WhoJsonItem Item = Common.WhoisServer.GetWhois(lookup.IP, Host, ref Country, false);
+				Service.AddCacheLookup(lookup, LookupTypes.IP, Item.Whois, Item.ASN, Item.Mode, Country, null);
 				return new Service.Lookup(lookup.IP, "", Host, Item.Whois, Item.ASN, Item.Mode, LookupTypes.None, Item.Country);
 			}
 			return new Service.Lookup("", Host);

@@ -273,10 +273,10 @@ public static class Helper
     {
         get
         {
-            // Keeps the path up to the first backslash found from index 4 on. For example,
-            // "C:\Apps\DnsServer\bin" gives "C:\Apps\".
-            int s=Environment.CurrentDirectory.IndexOf("\\",4);
-            return(Environment.CurrentDirectory.Substring(0,s)+"\\");
+            // Keeps the path up to the first separator found from index 4 on. For example,
+            // "C:\Apps\DnsServer\bin" gives "C:\Apps\", and "/mnt/bin" gives "/mnt/".
+            int s=Environment.CurrentDirectory.IndexOf(Path.DirectorySeparatorChar,4);
+            return(Environment.CurrentDirectory.Substring(0,s)+Path.DirectorySeparatorChar);
         }
     }
     static string M_Title="";

@@ -91,8 +91,8 @@ namespace Common
             // F and T hold the range ends as numbers; a non-numeric cell throws here.
             IPFrom = long.Parse(Row["F"].ToString());
             IPTo = long.Parse(Row["T"].ToString());
-            IP = WhoisServer.Long2IP(IPFrom);
-            NetRange = IP + "-" + WhoisServer.Long2IP(IPTo);
+            IP = Helper.Long2IP(IPFrom);
+            NetRange = IP + "-" + Helper.Long2IP(IPTo);
             if (MyPartList.Length > 0) Region=MyPartList[0];
             if (MyPartList.Length > 1) City = MyPartList[1];
             if (MyPartList.Length > 2) PostCode = MyPartList[2];
@@ -160,9 +160,9 @@ namespace Common
                     StringNetRange = Parts[0]+"."+Parts[1]+ "."+Parts[2]+"."+Parts[3];
                 }
 
-                long IPFrom = WhoisServer.IPtoLonger(StringNetRange);
+                long IPFrom = Helper.IPtoLonger(StringNetRange);
                 long IPto = IPFrom + NumberOfIPsInThisNetmaskgs; // should be big enough to include the newtmask
-                NetRange = WhoisServer.Long2IP(IPFrom) + " - " + WhoisServer.Long2IP(IPto);
+                NetRange = Helper.Long2IP(IPFrom) + " - " + Helper.Long2IP(IPto);
 
             }
 
@@ -193,9 +193,9 @@ namespace Common
             }
             else
             {
-                long RangeStart = WhoisServer.IPtoLonger(Part[0].Trim());
-                long RangeEnd = WhoisServer.IPtoLonger(Part[1].Trim());
-                long IPNumber = WhoisServer.IPtoLonger(IP);   // as long
+                long RangeStart = Helper.IPtoLonger(Part[0].Trim());
+                long RangeEnd = Helper.IPtoLonger(Part[1].Trim());
+                long IPNumber = Helper.IPtoLonger(IP);   // as long
                 long NumberOfIPs = RangeEnd - RangeStart + 1; // number of IPs
 
                 // Ranges over 1048577 addresses are rejected with "Error" and never saved, so wide
