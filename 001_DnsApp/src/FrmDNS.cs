@@ -928,7 +928,7 @@ namespace DnsApp
 		private void ButHelp_Click(object sender, EventArgs e)
 		{
 			// The file name is appended directly, so RootPath must end with a path separator.
-			Process.Start(Helper.RootPath + "HelpDns.txt");
+			Helper.OpenWithShell(Helper.RootPath + "HelpDns.txt");
 		}
 
 		private void MRefreshIP_Click(object sender, EventArgs e)

@@ -206,10 +206,9 @@ namespace DnsServer
                     session.Clear();
                     dictionary.Add(SesssionCount, session);
                 }
+                // The swap happens inside the lock, so no session added by another thread is lost.
+                Sessions = new Dictionary<int, Session>();
             }
-            // The swap happens after the lock is released, so a session added by another thread
-            // between the two steps is lost with the old dictionary.
-            Sessions = new Dictionary<int, Session>();
             return dictionary;
         }
 
@@ -870,10 +869,10 @@ namespace DnsServer
             }
             else
             {
-                ThreadManager.GetThread(new ThreadStart(Service.RefreshHostsNow), ThreadPriority.Normal, 30, true, "RefreshHostsNow");
-                // The flag is set after the thread is started, so a second call right after the
-                // first could start two refreshes.
+                // The flag is set before the thread is started, so a second call right after the
+                // first cannot start two refreshes.
                 RefreshHostsRunning = true;
+                ThreadManager.GetThread(new ThreadStart(Service.RefreshHostsNow), ThreadPriority.Normal, 30, true, "RefreshHostsNow");
             }
         }
 
@@ -1269,16 +1268,13 @@ namespace DnsServer
 
         internal static DNSLookup SafeGetIP(string Host, string ServerIP, int ServerPort)
         {
-            // Service.ServerPort is used instead of the parameter, so the ServerPort argument has
-            // no effect. Attempts fixed at 1.
-            return DNSClient.DNSLookup(Host, ServerIP, Service.ServerPort, new DNSClient.DelLateReply(Service.LateDnsClientReply), 1, true);
+            // Attempts fixed at 1.
+            return DNSClient.DNSLookup(Host, ServerIP, ServerPort, new DNSClient.DelLateReply(Service.LateDnsClientReply), 1, true);
         }
 
         internal static DNSLookup SafeGetHost(string IP, string ServerIP, int ServerPort)
         {
-            // The ServerIP argument is ignored and Service.ServerIP is always queried, so the 53
-            // passed by GetLocalHost is the only value honoured.
-            return DNSClient.DNSLookup(IP, Service.ServerIP, ServerPort, new DNSClient.DelLateReply(Service.LateDnsClientReply), 1, true);
+            return DNSClient.DNSLookup(IP, ServerIP, ServerPort, new DNSClient.DelLateReply(Service.LateDnsClientReply), 1, true);
         }
 
         private static void GetLocalHost()
@@ -1443,9 +1439,9 @@ namespace DnsServer
                 availableVals = stream.Read(buf, 0, buf.Length);
 
                 string Host = "";
-                // Lines are split on CRLF via a marker character; the URL is the second word of
-                // the request line.
-                string[] strArray = Encoding.ASCII.GetString(buf, 0, availableVals).Replace(Environment.NewLine, "¬").Split(new char[] { '¬' });
+                // Lines are split on HTTP's CRLF via a marker character; the URL is the second
+                // word of the request line.
+                string[] strArray = Encoding.ASCII.GetString(buf, 0, availableVals).Replace("\r\n", "¬").Split(new char[] { '¬' });
                 string url = Extentions.ChopOffAfter(Extentions.ChopOffBefore(strArray[0], " "), " ");
                 string[] strArray2 = strArray;
                 int index = 0;
@@ -1481,11 +1477,11 @@ namespace DnsServer
                 WhoJsonItem item = WhoisServer.FindWhois(IP);
                 if (item.ASN == 0)
                 {
-                    Process.Start("http://ipinfo.io/" + IP);
+                    Helper.OpenWithShell("http://ipinfo.io/" + IP);
                 }
                 else
                 {
-                    Process.Start("http://www.tcpiputils.com/browse/ip-address/" + IP);
+                    Helper.OpenWithShell("http://www.tcpiputils.com/browse/ip-address/" + IP);
                 }
             }
         }
@@ -2086,6 +2082,7 @@ namespace DnsServer
                 {
                     this.DoneWork("ReverseLookup", this.ReverseLookup);
                 }
+                this.DoWhoisNow();
             }
 
             public void Abort()

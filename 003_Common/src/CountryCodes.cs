@@ -410,9 +410,9 @@ public static class CountryCodes
     }
     private static bool IsBadCountryCode(string IP)
     {
-        // A plain substring search on the comma list. For example, "1.2.3." also matches inside
+        // Each entry is searched with its leading comma, so "1.2.3." does not match inside
         // ",11.2.3.".
-        return (BadCountryCode.IndexOf(ThreeDigitIPAddress(IP)) > -1);
+        return (BadCountryCode.IndexOf("," + ThreeDigitIPAddress(IP)) > -1);
     }
     public static bool IsIPAddress(string Host)
     {

@@ -15,6 +15,15 @@ using NetFwTypeLib;
 public static class Helper
 {
     public static string MainProgramName="DnsServer";
+    /// <summary>
+    /// Opens a file or link with the desktop's opener: the Windows shell, or xdg-open elsewhere,
+    /// which Mono's shell execute does not reach.
+    /// </summary>
+    public static void OpenWithShell(string FileOrUrl)
+    {
+        if(Path.DirectorySeparatorChar=='\\')Process.Start(FileOrUrl);
+        else Process.Start(new ProcessStartInfo("xdg-open","\""+FileOrUrl+"\""){UseShellExecute=false});
+    }
     static string M_AllMyIps="";
     static string M_MyIP4="";
     public static string MySubDomain="";

@@ -30,7 +30,7 @@ public static class TrackProtectionList
         get
         {
             string Sample = "Name: Fanboy Tracking List\r\nAddress: http://www.fanboy.co.nz/adblock/ie/fanboy-tracking.tpl\r\n#Make your own list or get a list from the above Url\r\n\r\n";
-            Sample += "- -adtracking.\r\n-d google-analytics.com /siteopt.js?\r\n+d about-australia.com /clickheat.js\r\n+p www.Protected-Site.com";
+            Sample += "- -adtracking.\r\n-d google-analytics.com /siteopt.js?\r\n+d about-australia.com /clickheat.js\r\n+p www.Protected-Site.com\r\n";
             
             //Check for trackinglist.txt in the root path
             string FirstAttemptPath = Helper.RootPath.ToLower() + "trackinglist.txt";
