@@ -24,14 +24,19 @@ namespace DnsApp.Tests
             Service.ClientPort = 53;
             Service.RedirectBlockIP = "127.0.0.2";
             Service.RunBlockServer = true;
-            Service.ProxyIP1 = "10.9.8.7";
-            Service.ProxyIP2 = "";
+            File.WriteAllText("/mnt/Property.txt", "proxyserver1 10.9.8.7\nproxyserver2 \n");
+            Service.ProxyIP1 = Helper.GetProperty("ProxyServer1", "127.0.0.1");
+            Service.ProxyIP2 = Helper.GetProperty("ProxyServer2", "");
             Assert.True(Service.Start());
         }
 
         public void Dispose()
         {
             Service.Stop();
+            // Each Start shows that the firewall (Windows only) could not be opened; the boxes
+            // are closed so the test process can end.
+            foreach (System.Windows.Forms.Form F in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().ToArray())
+                F.Invoke(new Action(F.Close));
         }
     }
 
@@ -62,6 +67,8 @@ namespace DnsApp.Tests
             }, 5);
             return Seen.LastOrDefault(S => (S.HostRequested == Host || S.HostResponse == Host) && S.State == State);
         }
+
+        public static string[] SeenText() { return Seen.Select(S => S.HostRequested + "/" + S.State + "/" + S.ToolTips).ToArray(); }
 
         [Fact]
         public void ForwardLookupAnswersFromUpstreamThenFromCache()
@@ -110,6 +117,8 @@ namespace DnsApp.Tests
             Reply = TestEnv.Http("127.0.0.1", 53, "GET /allowallproxyserverfor20seconds HTTP/1.1\r\n\r\n");
             Assert.StartsWith("HTTP/1.1 200 OK", Reply);
             Assert.True(Service.IsAllowFor20Seconds());
+            typeof(Service).GetField("DateAllowAll20Seconds", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                .SetValue(null, DateTime.Now.AddSeconds(-200));
         }
 
         [Fact]
@@ -145,6 +154,7 @@ namespace DnsApp.Tests
             TcpListener T = new TcpListener(IPAddress.Loopback, 53);
             T.Start();
             T.Stop();
+            Thread.Sleep(1000);
             Assert.True(Service.Start());
             Assert.Equal("203.0.113.10", Ask("www.example.com").IP);
         }
