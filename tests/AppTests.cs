@@ -80,6 +80,7 @@ namespace DnsApp.Tests
                 Assert.Equal("None", Saved["Action"]);
                 Service.UseWhois = false;
                 Service.SaveSetting("UseWhois", "False");
+                Service.SaveSetting("ClientPort", "53");
             }
         }
 

@@ -21,6 +21,10 @@ namespace DnsApp.Tests
             TestEnv.Setup();
             Service.ServerIP = TestEnv.Upstream;
             Service.ServerPort = TestEnv.UpstreamPort;
+            // Saved too, since every window that opens loads them into Service.
+            Service.SaveSetting("ClientPort", "53");
+            Service.SaveSetting("RedirectBlockIP", "127.0.0.2");
+            Service.SaveSetting("RunBlockServer", "True");
             Service.ClientPort = 53;
             Service.RedirectBlockIP = "127.0.0.2";
             Service.RunBlockServer = true;
@@ -28,15 +32,13 @@ namespace DnsApp.Tests
             Service.ProxyIP1 = Helper.GetProperty("ProxyServer1", "127.0.0.1");
             Service.ProxyIP2 = Helper.GetProperty("ProxyServer2", "");
             Assert.True(Service.Start());
+            TestEnv.CloseMessageBoxes();
+            Service.ReStartCache(false);
         }
 
         public void Dispose()
         {
             Service.Stop();
-            // Each Start shows that the firewall (Windows only) could not be opened; the boxes
-            // are closed so the test process can end.
-            foreach (System.Windows.Forms.Form F in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().ToArray())
-                F.Invoke(new Action(F.Close));
         }
     }
 
@@ -100,10 +102,10 @@ namespace DnsApp.Tests
         [Fact]
         public void ReverseLookupGetsPtrNameThenCacheAndOwnNamesForLoopback()
         {
-            Assert.Equal("shop.example.net", Ask("198.51.100.8").Host);
-            Assert.NotNull(Row("shop.example.net", SessionState.R_Done));
-            Assert.Equal("shop.example.net", Ask("198.51.100.8").Host);
-            Assert.NotNull(Row("shop.example.net", SessionState.R_Hit));
+            Assert.Equal("ftp.example.net", Ask("198.51.100.9").Host);
+            Assert.NotNull(Row("ftp.example.net", SessionState.R_Done));
+            Assert.Equal("ftp.example.net", Ask("198.51.100.9").Host);
+            Assert.NotNull(Row("ftp.example.net", SessionState.R_Hit));
             Assert.Equal(Environment.MachineName, Ask("127.0.0.1").Host);
         }
 
@@ -156,6 +158,7 @@ namespace DnsApp.Tests
             T.Stop();
             Thread.Sleep(1000);
             Assert.True(Service.Start());
+            TestEnv.CloseMessageBoxes();
             Assert.Equal("203.0.113.10", Ask("www.example.com").IP);
         }
     }

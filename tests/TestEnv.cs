@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -31,6 +32,18 @@ namespace DnsApp.Tests
         public static void Setup()
         {
             Assert.Equal("/mnt/", Helper.RootPath);
+        }
+
+        /// <summary>
+        /// Start shows, on a thread of its own, that the firewall (Windows only) could not be
+        /// opened; the box is closed so that it shares the display with no test's window.
+        /// </summary>
+        public static void CloseMessageBoxes()
+        {
+            Func<System.Windows.Forms.Form[]> Boxes = () => System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>()
+                .Where(F => F.GetType().Name.Contains("MessageBox")).ToArray();
+            WaitFor(() => Boxes().Length > 0, 5);
+            foreach (System.Windows.Forms.Form F in Boxes()) F.Invoke(new Action(F.Close));
         }
 
         public static object Get(object O, string Name)
