@@ -52,7 +52,8 @@ namespace DnsApp.Tests
 
         public static DNSLookup Ask(string NameOrIP)
         {
-            DNSLookup L = DNSClient.DNSLookup(NameOrIP, "127.0.0.1", 53, null, 1, false);
+            // Two tries, as resolvers make them: the first datagram after a restart can be lost.
+            DNSLookup L = DNSClient.DNSLookup(NameOrIP, "127.0.0.1", 53, null, 2, false);
             Thread.Sleep(300);
             return L;
         }
