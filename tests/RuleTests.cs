@@ -9,8 +9,7 @@ namespace DnsApp.Tests
     [Collection("Server")]
     public class RuleTests
     {
-        static DNSLookupResult Ask(string Name) { return new DNSLookupResult(ServerTests.Ask(Name).IP); }
-        class DNSLookupResult { public string IP; public DNSLookupResult(string ip) { IP = ip; } }
+        static Common.DNSLookup Ask(string Name) { return ServerTests.Ask(Name); }
 
         [Fact]
         public void TrackingProtectionBlocksAllowsAndRedirectsAnswers()
@@ -20,9 +19,7 @@ namespace DnsApp.Tests
             {
                 Ask("news.example.org");
                 Assert.True(TrackProtectionList.AddBlock("news.example.org", ""));
-                string IPx = Ask("news.example.org").IP;
-                ServerTests.Row("news.example.org", SessionState.Block);
-                Assert.True(IPx == "127.0.0.2", IPx + "|" + string.Join(";", ServerTests.SeenText()));
+                Assert.Equal("127.0.0.2", Ask("news.example.org").IP);
                 Assert.NotNull(ServerTests.Row("news.example.org", SessionState.Block));
                 Assert.True(TrackProtectionList.RemoveBlock("news.example.org"));
                 Assert.Equal("198.51.100.7", Ask("news.example.org").IP);
@@ -62,9 +59,7 @@ namespace DnsApp.Tests
         [Fact]
         public void HostsFileEntryIsAnsweredWithItsForcedIP()
         {
-            string IP = Ask("checkip.dyndns.org").IP;
-            ServerTests.Row("checkip.dyndns.org", SessionState.Hit);
-            Assert.True(IP == "127.0.0.1", ForceIPAddress.GetIP("checkip.dyndns.org") + "|" + string.Join(";", ServerTests.SeenText()));
+            Assert.Equal("127.0.0.1", Ask("checkip.dyndns.org").IP);
             Assert.Equal("Forced-IP", ServerTests.Row("checkip.dyndns.org", SessionState.Hit).ReverseLookup);
         }
 

@@ -71,8 +71,6 @@ namespace DnsApp.Tests
             return Seen.LastOrDefault(S => (S.HostRequested == Host || S.HostResponse == Host) && S.State == State);
         }
 
-        public static string[] SeenText() { return Seen.Select(S => S.HostRequested + "/" + S.State + "/" + S.ToolTips).ToArray(); }
-
         [Fact]
         public void ForwardLookupAnswersFromUpstreamThenFromCache()
         {
@@ -133,7 +131,7 @@ namespace DnsApp.Tests
         }
 
         [Fact]
-        public void CacheIsSavedLoadedClearedAndRefreshRefusedWhenStopped()
+        public void CacheIsSavedLoadedClearedAndRefreshed()
         {
             Ask("www.example.com");
             Service.SaveDNSTable(false);
@@ -145,7 +143,12 @@ namespace DnsApp.Tests
             Ask("www.example.com");
             Service.SaveDNSTable(false);
             Service.ReStartCache(false);
-            Assert.Equal("203.0.113.10", Service.GetCacheLookup("www.example.com").IP1);
+            Service.Lookup Cached = Service.GetCacheLookup("www.example.com");
+            Assert.Equal("203.0.113.10", Cached.IP1);
+            Cached.LastUpdated = DateTime.Now.AddHours(-7);
+            Service.RefreshHostsNow();
+            TestEnv.CloseMessageBoxes();
+            Assert.True((DateTime.Now - Cached.LastUpdated).TotalMinutes < 1);
         }
 
         [Fact]
