@@ -51,18 +51,16 @@ namespace Common
         }
 
         /// <summary>
-        /// Drops the lookups still waiting for a late reply; with false only the finished ones.
+        /// With true, drops the lookups still waiting for a late reply; finished ones drop
+        /// themselves.
         /// </summary>
         public static void ResizeLookups(bool ClearAll)
         {
+            if (!ClearAll) return;
             lock (LateSockets)
             {
-                foreach (Socket S in LateSockets.ToArray())
-                {
-                    if (!ClearAll && S.Connected) continue;
-                    try { S.Close(); } catch (Exception) { }
-                    LateSockets.Remove(S);
-                }
+                foreach (Socket S in LateSockets) try { S.Close(); } catch (Exception) { }
+                LateSockets.Clear();
             }
         }
 
