@@ -49,6 +49,22 @@ namespace DnsApp.Tests
         }
 
         [Fact]
+        public void ListTrimsItsOldestRowsPast1000()
+        {
+            using (FrmDNS F = new FrmDNS())
+            {
+                ListView L = (ListView)TestEnv.Get(F, "LviewDNS");
+                L.Items.AddRange(Enumerable.Range(1, 1001).Select(i => new ListViewItem(new[] { i.ToString(), "h" + i })).ToArray());
+                var Trim = typeof(FrmDNS).GetMethod("ResizeListViewSession", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                Trim.Invoke(F, null);
+                Assert.Equal(501, L.Items.Count);
+                Assert.Equal("501", L.Items[0].Text);
+                Trim.Invoke(F, null);
+                Assert.Equal(501, L.Items.Count);
+            }
+        }
+
+        [Fact]
         public void HelpHandsHelpFileToTheOpener()
         {
             string Opened = Path.Combine(TestEnv.Run, "opened.txt");

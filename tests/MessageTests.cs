@@ -41,6 +41,19 @@ namespace DnsApp.Tests
         }
 
         [Fact]
+        public void ThreadsPastTheirTimeEndThroughTheirAbortCallback()
+        {
+            bool Aborted = false;
+            Thread TH = ThreadManager.GetThread(() => Thread.Sleep(10000), () => Aborted = true, ThreadPriority.Normal, 1, true, "Slow");
+            Assert.True(TH.IsBackground);
+            TestEnv.WaitFor(() => Aborted, 5);
+            Assert.True(Aborted);
+            Thread Other = ThreadManager.GetThread(() => Thread.Sleep(10000), ThreadPriority.Normal, 60, true, "Other");
+            ThreadManager.Stop();
+            Assert.True(Other.Join(2000));
+        }
+
+        [Fact]
         public void ClientTimesOutThenHandsTheLateReplyOn()
         {
             using (UdpClient Slow = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
