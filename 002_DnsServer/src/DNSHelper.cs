@@ -72,8 +72,7 @@ namespace DnsServer
         public static byte[] MakeFakePtr(string IP, byte[] Request, string Host)
         {
             MemoryStream MS = MakeHead(Request);
-            string[] P = IP.Split('.');
-            DNSClient.WriteName(MS, P[3] + "." + P[2] + "." + P[1] + "." + P[0] + ".in-addr.arpa");
+            DNSClient.WriteName(MS, DNSClient.ReverseName(IP));
             MS.Write(new byte[] { 0, 12, 0, 1 }, 0, 4);
             MemoryStream Name = new MemoryStream();
             DNSClient.WriteName(Name, Host);

@@ -132,7 +132,10 @@ namespace Common
             try { Soc.Close(); } catch (Exception) { }
         }
 
-        static string ReverseName(string IP)
+        /// <summary>
+        /// The in-addr.arpa name of an IPv4 text.
+        /// </summary>
+        public static string ReverseName(string IP)
         {
             string[] P = IP.ChopOffAfter(":").Split('.');
             return P[3] + "." + P[2] + "." + P[1] + "." + P[0] + ".in-addr.arpa";
