@@ -64,7 +64,7 @@ namespace DnsApp.Tests
                 {
                     IPEndPoint From = null;
                     byte[] Request = Slow.Receive(ref From);
-                    Thread.Sleep(DNSClient.WaitMilliseconds + 500);
+                    Thread.Sleep(DNSClient.WaitMilliseconds * 3);
                     MemoryStream MS = DNSHelper.MakeHead(Request);
                     byte[] Q = DNSHelper.GetQuestion("late.example.com");
                     MS.Write(Q, 0, Q.Length);
