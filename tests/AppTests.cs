@@ -108,5 +108,11 @@ namespace DnsApp.Tests
             Assert.Equal(" 1.2.3.4", "Address: 1.2.3.4".ChopOffBefore(":"));
             Assert.Equal("GET /name/p/m", "GET /name/p/m".ChopOffBefore("://"));
         }
+
+        [Fact]
+        public void CleanDataKeepsTextDigitsAndLineEnds()
+        {
+            Assert.Equal("name=pc1" + Environment.NewLine + "port 53", Helper.CleanData(System.Text.Encoding.ASCII.GetBytes("name=pc1\r\nport\t 53"), 0));
+        }
     }
 }

@@ -112,7 +112,12 @@ namespace DnsApp.Tests
             Assert.Equal(ScheduleActions.Redirect, TimeSchedules.GetTimeAction("10.0.0.1", "pc", true, ref Flags));
             Schedule("10.0.0.1", "pc", At(60), At(-60), "Redirect");
             Assert.Equal(ScheduleActions.None, TimeSchedules.GetTimeAction("10.0.0.1", "pc", true, ref Flags));
-            Schedule("10.0.0.1", "pc", 24.00M, 24.00M, "Allow");
+            DataTable DT = Schedule("10.0.0.1", "pc", 24.00M, 24.00M, "Allow");
+            // A row left without a time is skipped; the others still load.
+            DataRow Empty = DT.NewRow();
+            Empty["IP"] = "10.0.0.3"; Empty["StartTime"] = DBNull.Value; Empty["Action"] = "Block";
+            DT.Rows.InsertAt(Empty, 0);
+            TimeSchedules.SaveData(DT);
             Assert.Equal(ScheduleActions.Allow, TimeSchedules.GetTimeAction("10.0.0.2", "PC", true, ref Flags));
             Assert.Equal(ScheduleActions.Off, TimeSchedules.GetTimeAction("10.0.0.1", "pc", false, ref Flags));
             Schedule("127.0.0.1", Environment.MachineName, 6.45M, 23.45M, "None");

@@ -115,11 +115,33 @@ namespace DnsApp.Tests
             Assert.Contains("<html>198.51.100.7/", Reply);
             Reply = TestEnv.Http("127.0.0.1", 53, "GET /203.0.113.10/browser/kid-pc HTTP/1.1\r\n\r\n");
             Assert.Contains("<html>www.example.com/", Reply);
+            // The cache keeps the country from the country table, not the whois record's code.
+            WhoisServer.AddNewLookup("192.0.2.0", "192.0.2.255", "Exemple Reseau SA", 64502, "FR");
+            TestEnv.WaitFor(() => CountryCodes.GetCountry("192.0.2.10", "wiki.example.net") == "FRA");
+            Assert.Contains("<html>192.0.2.10/", TestEnv.Http("127.0.0.1", 53, "GET /wiki.example.net/browser/kid-pc HTTP/1.1\r\n\r\n"));
+            Assert.Equal("FRA", Service.GetCacheLookup("wiki.example.net").CountryCode);
             Reply = TestEnv.Http("127.0.0.1", 53, "GET /allowallproxyserverfor20seconds HTTP/1.1\r\n\r\n");
             Assert.StartsWith("HTTP/1.1 200 OK", Reply);
             Assert.True(Service.IsAllowFor20Seconds());
             typeof(Service).GetField("DateAllowAll20Seconds", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
                 .SetValue(null, DateTime.Now.AddSeconds(-200));
+        }
+
+        [Fact]
+        public void OwnAddressesAreMatchedWhole()
+        {
+            string Mine = Helper.AllMyIps;
+            Helper.AllMyIps = "198.51.100.70";
+            try
+            {
+                Assert.True(Helper.IsLocalMachine("198.51.100.70"));
+                Assert.False(Helper.IsLocalMachine("198.51.100.7"));
+                Assert.False(Helper.IsMyIP("198.51.100.7:53"));
+            }
+            finally
+            {
+                Helper.AllMyIps = Mine;
+            }
         }
 
         [Fact]
@@ -156,7 +178,15 @@ namespace DnsApp.Tests
         {
             Service.Stop();
             using (Socket U = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+            {
+                // With the UDP port taken (Mono shares ports unless the first socket refuses),
+                // Start says so and lets the TCP port go again.
+                U.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
                 U.Bind(new IPEndPoint(IPAddress.Any, 53));
+                Assert.False(Service.Start());
+                TestEnv.CloseMessageBoxes();
+                Assert.False(Service.Running);
+            }
             TcpListener T = new TcpListener(IPAddress.Loopback, 53);
             T.Start();
             T.Stop();

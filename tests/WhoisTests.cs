@@ -3,6 +3,7 @@ using DnsServer;
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -106,6 +107,40 @@ namespace DnsApp.Tests
             Assert.Equal("", CountryCodes.GetCountry("198.51.100.99", "x.example.org"));
             TestEnv.WaitFor(() => CountryCodes.GetCountry("198.51.100.99", "x.example.org") != "");
             Assert.Equal("DEU", CountryCodes.GetCountry("198.51.100.99", "x.example.org"));
+            // A save asked for inside the two-minute window is kept for the next one.
+            System.Threading.Thread.Sleep(1000);
+            typeof(CountryCodes).GetField("LastSaveTime", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.MinValue);
+            CountryCodes.SaveCountryCodes();
+            Assert.Contains("DEU", File.ReadAllText("/mnt/Country.xml"));
+            // Two unknown addresses seen together are both looked up.
+            CountryCodes.GetCountry("198.18.1.7", "a.example.org");
+            CountryCodes.GetCountry("198.18.2.7", "b.example.org");
+            TestEnv.WaitFor(() => CountryCodes.GetCountry("198.18.1.7", "a.example.org") != "" && CountryCodes.GetCountry("198.18.2.7", "b.example.org") != "");
+            Assert.Equal("NLD", CountryCodes.GetCountry("198.18.1.7", "a.example.org"));
+            Assert.Equal("NLD", CountryCodes.GetCountry("198.18.2.7", "b.example.org"));
+        }
+
+        [Fact]
+        public void CountryTableRowsWidenGetFixedAndNamesReload()
+        {
+            Assert.Equal("IPv6", CountryCodes.GetCountry("2001:db8::1", "", false, false));
+            // A wider request over two rows becomes one row over the whole request.
+            CountryCodes.GetOrAddCountry("10.1.0.0", "", 255, "FR");
+            CountryCodes.GetOrAddCountry("10.1.3.0", "", 255, "NL");
+            CountryCodes.GetOrAddCountry("10.1.0.0", "", 1023, "");
+            Assert.Equal("FRA", CountryCodes.GetCountry("10.1.2.9", "", false, false));
+            // A row with no code is fixed from the web page with its three-letter code.
+            CountryCodes.xAppendNewCountry(Helper.IPtoLonger("198.18.0.0"), Helper.IPtoLonger("198.18.0.255"), "", "", 0);
+            Assert.Equal("NL", CountryCodes.GetCountry("198.18.0.5", "c.example.org", false, true));
+            Assert.Equal("NLD", CountryCodes.GetCountry("198.18.0.5", "c.example.org", false, true));
+            // Clear then Start reads the names file again.
+            System.Data.DataTable Names = new System.Data.DataTable("Data");
+            Names.Columns.Add("Code"); Names.Columns.Add("C3"); Names.Columns.Add("Country");
+            Names.Rows.Add("NZ", "NZL", "New Zealand");
+            Names.WriteXml("/mnt/CountryNames.xml", System.Data.XmlWriteMode.WriteSchema);
+            CountryCodes.Clear();
+            CountryCodes.Start();
+            Assert.Equal("New Zealand", CountryCodes.CodeToCountryName("NZ"));
         }
     }
 }

@@ -73,8 +73,8 @@ namespace DnsApp
 			{
 				LServer.Value = Service.LoadSetting("CustomDNS", "192.168.1.21:53");
 			}
-			// Each server value must be in host:port form. Without a colon the [1] index below
-			// throws, and a port that is not a number leaves ServerPort at 0.
+			// Each server value is in host:port form; without a port, 53 is taken. A port that is
+			// not a number leaves ServerPort at 0.
 			string IP_Requested = LServer.Value.Split(new char[]
 			{
 				':'
@@ -82,7 +82,7 @@ namespace DnsApp
 			string RedirectIP = Helper.GetProperty("ProxyServer1", "127.0.0.1");
 			string RedirectIP2 = Helper.GetProperty("ProxyServer2", "");
 			int ServerPort;
-			int.TryParse(LServer.Value.Split(new char[]
+			int.TryParse((LServer.Value + ":53").Split(new char[]
 			{
 				':'
 			})[1], out ServerPort);

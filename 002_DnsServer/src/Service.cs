@@ -298,14 +298,17 @@ namespace DnsServer
             RemoveBadItem(IP);
             // The old cache entry is removed so AddCacheLookup below, which never overwrites an
             // existing key, stores the late result.
-            if (CacheLookup.ContainsKey(Host))
+            lock (CacheLookup)
             {
-                try
+                if (CacheLookup.ContainsKey(Host))
                 {
-                    CacheLookup.Remove(Host);
-                }
-                catch (Exception)
-                {
+                    try
+                    {
+                        CacheLookup.Remove(Host);
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
             }
             string LastWhoisMessage = "";
@@ -665,11 +668,13 @@ namespace DnsServer
 
         internal static void RemoveBadItem(string HostOrIP)
         {
-            // Check and remove happen without the lock that AddBadItem takes, so they can race
-            // with a concurrent add.
-            if (CacheBadItems.ContainsKey(HostOrIP))
+            // Check and remove happen under the lock that AddBadItem takes.
+            lock (CacheBadItems)
             {
-                CacheBadItems.Remove(HostOrIP);
+                if (CacheBadItems.ContainsKey(HostOrIP))
+                {
+                    CacheBadItems.Remove(HostOrIP);
+                }
             }
         }
 
@@ -693,9 +698,10 @@ namespace DnsServer
                 // replaced only when the host changes, so repeats of one host keep both slots.
                 if (Lookup2.Host != HostOrIP)
                 {
-                    // This copies the reference, not the object, so until Lookup1 is reassigned
-                    // both slots point to one Lookup and the Host write below changes both.
+                    // The slots swap: the last request moves to Lookup2 and Lookup1 takes this one.
+                    Lookup Older = Lookup2;
                     Lookup2 = Lookup1;
+                    Lookup1 = Older;
                 }
                 Lookup1.Host = HostOrIP;
                 Lookup1.LastUsed = DateTime.Now;
@@ -1086,6 +1092,10 @@ namespace DnsServer
                 // left alone.
                 if (str != "4.3.2.1")
                 {
+                    if (CacheLookup == null)
+                    {
+                        ReStartCache(false);
+                    }
                     lock (CacheLookup)
                     {
                         if (CacheLookup.ContainsKey(Host))
@@ -1104,9 +1114,8 @@ namespace DnsServer
                             {
                                 try
                                 {
-                                    // Removing while enumerating throws on the first removal; the
-                                    // catch ends the loop, so at most one old entry goes per call.
-                                    foreach (string str2 in MachineNames.Keys)
+                                    // The keys are copied first, so every old entry can be removed.
+                                    foreach (string str2 in new List<string>(MachineNames.Keys))
                                     {
                                         str3 = MachineNames[str2];
                                         if (str3.ToLower().StartsWith("mypubip"))
@@ -1277,7 +1286,7 @@ namespace DnsServer
             return DNSClient.DNSLookup(IP, ServerIP, ServerPort, new DNSClient.DelLateReply(Service.LateDnsClientReply), 1, true);
         }
 
-        private static void GetLocalHost()
+        private static void GetLocalHost(string LocalMachineIP)
         {
             string hostName = "";
             try
@@ -1375,10 +1384,9 @@ namespace DnsServer
                     MachineNames.Add(IP, IP);
                 }
                 catch { }
-                // LocalMachineIP is a single shared field, so two lookups started together can
-                // both resolve the later IP.
+                // Each background lookup gets its own IP, so two started together resolve both.
                 LocalMachineIP = IP;
-                ThreadManager.GetThread(new ThreadStart(Service.GetLocalHost), ThreadPriority.Normal, 30, true, "GetLocalHost");
+                ThreadManager.GetThread(() => GetLocalHost(IP), ThreadPriority.Normal, 30, true, "GetLocalHost");
                 return IP;
             }
         }
@@ -1461,7 +1469,13 @@ namespace DnsServer
                 // because ASCII encoding is one byte per character.
                 string s = "HTTP/1.1 200 OK\r\nServer: dns-block-reply\r\nContent-Length: " + str4.Length + "\r\nContent-Type: text/html\r\n\r\n" + str4;
                 byte[] bytes = Encoding.ASCII.GetBytes(s);
-                stream.Write(bytes, 0, bytes.Length);                
+                try
+                {
+                    stream.Write(bytes, 0, bytes.Length);
+                }
+                catch (IOException)
+                {
+                }
             }
             if (client != null)
             {
@@ -1643,8 +1657,8 @@ namespace DnsServer
             {
                 LogMessage(null, L3.ErrorMsg(), SessionState.Error, "", "0.0.0.0");
             }
-            // Running stays true even if a TCP listener failed; only the UDP thread can leave it
-            // set while not working.
+            // Running stays true even if a TCP listener failed; the UDP thread clears it when it
+            // cannot bind, and then the TCP listeners and the resolver are released again.
             if (Running)
             {
                 LogMessage(null, "Started DNS " + Helper.MyIP4 + ":53", SessionState.ServerMsg, Helper.MyIP4, Helper.MyIP4);
@@ -1654,6 +1668,10 @@ namespace DnsServer
             else
             {
                 LogMessage(null, "Server not started", SessionState.ServerError, "", Helper.MyIP4);
+                L1.Stop();
+                L2.Stop();
+                if (L3 != null) L3.Stop();
+                DNSHelper.SetDns("");
             }
             return Running;
         }
@@ -1723,8 +1741,9 @@ namespace DnsServer
             {
                 ThreadManager.Stop();
                 LogMessage(null, Msg + " " + DateTime.Now.ToShortTimeString(), SessionState.ServerError, "Will try to restart the server", "0.0.0.0");
-                // Shutting the socket ends the old listener loop; the new thread's ListenUDP
-                // creates and binds a fresh socket.
+                // The old listener loop is ended before its socket is shut; the new thread's
+                // ListenUDP creates and binds a fresh socket.
+                if (THDns != null) THDns.Abort();
                 IP4receiveSocket.Shutdown(SocketShutdown.Both);
                 IP4receiveSocket.Close();
             }
@@ -1837,6 +1856,7 @@ namespace DnsServer
             }
             catch (Exception)
             {
+                Running = false;
                 return;
             }
             IPAddress address = IPAddress.Parse("0.0.0.0");
@@ -1869,7 +1889,9 @@ namespace DnsServer
                     {
                         if (Lookup2.Host != Domain)
                         {
+                            Lookup Older = Lookup2;
                             Lookup2 = Lookup1;
+                            Lookup1 = Older;
                         }
                         Lookup1.Host = Domain;
                         Lookup1.LastUsed = DateTime.Now;

@@ -158,7 +158,7 @@ namespace DnsServer
             else if (State == SessionState.Late)
                 ToolTips +="Late Reply";
             else
-                Service.LogMessage( RemoteEndPoint, "No tooltips for state " + State.ToString(), SessionState.Error, "");
+                Service.LogMessage( remoteEndPoint, "No tooltips for state " + State.ToString(), SessionState.Error, "");
         }
 
 
@@ -219,7 +219,7 @@ namespace DnsServer
             {
                 string[] Z = HostRequested.Split('.');
 
-                if (Z.Length < 4)
+                if (Z.Length < 6)
                 {
                     Service.LogMessage(RemoteEndPoint, "Malformed reverse lookup " + HostRequested, SessionState.Error, "Reverse lookup name has too few labels");
                     return;
@@ -580,7 +580,7 @@ namespace DnsServer
 
 
 
-            if (ShortHostName.ToLower().StartsWith(System.Environment.MachineName.ToLower()))  // machinename
+            if (ShortHostName.ToLower() == System.Environment.MachineName.ToLower() || ShortHostName.ToLower().StartsWith(System.Environment.MachineName.ToLower() + "."))  // machinename
             {
                 string ip = "127.0.0.1";
 
@@ -818,7 +818,7 @@ namespace DnsServer
 
                 if (IPResponse.Length > 0)
                 {
-                    Service.RemoveBadItem(HostRequested);
+                    Service.RemoveBadItem(ShortHostName);
                     State = SessionState.Done;
 
                     SendMakeLookupReply(HostRequested, IPResponse, false);
@@ -853,18 +853,21 @@ namespace DnsServer
 
             if (LastHostRequested == ShortHostName)  // we can have the same host multible times (browser looking in badly formed html URLS)
             {
-                // Repeats of the last name wait half a second. If the name is still bad, the
-                // stored error reply is sent again with this request's ID in its first two bytes.
+                // Repeats of the last name wait half a second. If the name is still bad, a copy of
+                // the stored error reply is sent again with this request's ID in its first two
+                // bytes, so other threads repeating the name never change the bytes being sent.
                 Thread.Sleep(500);  // small delay  - this dose USER_STATE_BROWSE and many more
 
                 int C = 0;
-                if ((LastBadReplyBytes != null) && Service.IsBadItem(ShortHostName, 2, ref C))
+                byte[] BadReply = LastBadReplyBytes;
+                if ((BadReply != null) && Service.IsBadItem(ShortHostName, 2, ref C))
                 {
-                    LastBadReplyBytes[0] = RequestBytes[0];
-                    LastBadReplyBytes[1] = RequestBytes[1];
+                    BadReply = (byte[])BadReply.Clone();
+                    BadReply[0] = RequestBytes[0];
+                    BadReply[1] = RequestBytes[1];
 
                     // lets not give huge amounts of suspecious bad ip and dns-lookups
-                    Service.IP4TrySendAndReset(LastBadReplyBytes, RemoteEndPoint, "Error");
+                    Service.IP4TrySendAndReset(BadReply, RemoteEndPoint, "Error");
                     return;
                 }
 
@@ -1048,7 +1051,8 @@ namespace DnsServer
             {
                 // Local-subnet addresses are named from the machine-name lookup. When that fails,
                 // the address goes on the bad list and the lookup goes on upstream.
-                string Machine = Service.GetMachineName(IPRequested, ref MachineIP);
+                string RequestedIP = "";
+                string Machine = Service.GetMachineName(IPRequested, ref RequestedIP);
 
                 if (Machine.Length > 0)
                 {

@@ -62,7 +62,7 @@ namespace DnsServer
 					}
 					string IpRequested = sp[1].Trim().ChopOffAfter(" ");
 					string ProcessName = sp[2].Replace("%20", " ");
-					string MachineName = sp[3];
+					string MachineName = sp.Length > 3 ? sp[3] : "";
 					if (sp.Length > 4)
 					{
 						if (sp[4].ToLower() == "true") ReRequest = true;
@@ -91,9 +91,9 @@ namespace DnsServer
 
 					if (Helper.IsIP4Address(IpRequested)) // Reverse lookup
 					{
-						RunCount++;
-						L = LookupHost(IpRequested, ref LookupOK);
-						if (RunCount > 0) RunCount--;
+						Interlocked.Increment(ref RunCount);
+						try { L = LookupHost(IpRequested, ref LookupOK); }
+						finally { Interlocked.Decrement(ref RunCount); }
 						if (L.Host.Length > 0)
 						{
 							if (LookupOK) SessionTCP = new Session(Client.Client.RemoteEndPoint, "", IpRequested, "", L.Host, SessionState.R_Hit, ProcessName, MachineName, UseMySubDomain, DnsMsgSec);
@@ -117,9 +117,9 @@ namespace DnsServer
 					else // Good lookup
 					{
 						bool FakeChromeLookup = false;
-						RunCount++;
-						L = LookupIP(IpRequested, ref LookupOK, ref FakeChromeLookup);
-						if (RunCount > 0) RunCount--;
+						Interlocked.Increment(ref RunCount);
+						try { L = LookupIP(IpRequested, ref LookupOK, ref FakeChromeLookup); }
+						finally { Interlocked.Decrement(ref RunCount); }
 						if (L.IP1.Length > 0)
 						{
 							if (LookupOK) SessionTCP = new Session(Client.Client.RemoteEndPoint, IpRequested, "", L.IP1, "", SessionState.Hit, ProcessName, MachineName, UseMySubDomain, DnsMsgSec);
@@ -180,6 +180,7 @@ namespace DnsServer
 			}
 			catch
 			{
+				Client.Close();
 			}
 		}
 		private void Abort()
@@ -306,7 +307,8 @@ namespace DnsServer
 					return new Service.Lookup(lookup.IP, Host);
 				}
 				Country = CountryCodes.GetCountry(lookup.IP, Host);
-				Common.WhoJsonItem Item = Common.WhoisServer.GetWhois(lookup.IP, Host, ref Country, false);
+				string RequestFrom = "";
+				Common.WhoJsonItem Item = Common.WhoisServer.GetWhois(lookup.IP, Host, ref RequestFrom, false);
 				Service.AddCacheLookup(lookup, LookupTypes.IP, Item.Whois, Item.ASN, Item.Mode, Country, null);
 				return new Service.Lookup(lookup.IP, "", Host, Item.Whois, Item.ASN, Item.Mode, LookupTypes.None, Item.Country);
 			}

@@ -77,9 +77,9 @@ public static class CountryCodes
             Loading = true;
             LoadCountry();
         }
-        // The names file is only read when the lookup has never been built, so calling Start again
-        // keeps the current set.
-        if (ReverseCodes == null) LoadCountryNames();
+        // The names file is read when the lookup has never been built or was emptied by Clear, so
+        // calling Start again otherwise keeps the current set.
+        if (ReverseCodes == null || ReverseCodes.Count == 0) LoadCountryNames();
         LoadNewCountyErrorCount = 0;
         if (!Started) AddErrorMessage("Country codes loaded", "");
         Started = true;
@@ -377,12 +377,12 @@ public static class CountryCodes
         get { return Helper.RootPath + "Country.xml"; }
     }
 
-    static DateTime LastSaveTime = DateTime.Now;
+    static DateTime LastSaveTime = DateTime.MinValue;
     public static void SaveCountryCodes()
     {
-        // Saves happen at most once every 120 seconds. A request inside that window clears the
-        // Dirty flag and writes nothing.
-        if ((DateTime.Now - LastSaveTime).TotalSeconds < 120) Dirty = false;
+        // Saves happen at most once every 120 seconds. A request inside that window writes nothing
+        // and keeps the Dirty flag, so the next request after it saves the changes.
+        if ((DateTime.Now - LastSaveTime).TotalSeconds < 120) return;
 
         if (!Dirty) return;
         LastSaveTime = DateTime.Now;
@@ -580,7 +580,8 @@ public static class CountryCodes
             {
                 long Total = Info.RangeSize;
                 // Looks for rows that cover the end of the requested range. If their total with
-                // the first row fits within the request, they are replaced by a single row.
+                // the first row fits within the request, they are replaced by a single row that
+                // covers the whole request.
                 DataRow[] R2 = DTCountry.Select("F<=" + ToIPLong + " AND T>= " + ToIPLong);
                 if (R2.Length == 0)
                 {
@@ -600,7 +601,7 @@ public static class CountryCodes
                         Dirty = true;
                         foreach (DataRow Row in R2) DTCountry.Rows.Remove(Row);
                         DTCountry.Rows.Remove(R[0]);
-                        AppendNewCountryToTable(Info.FromIP, Info.ToIP, Info.Country, Info.C2, Info.C3);
+                        AppendNewCountryToTable(IPLong, ToIPLong, Info.Country, Info.C2, Info.C3);
                     }
                 }
                 
@@ -646,8 +647,8 @@ public static class CountryCodes
     
     public static string GetCountry(string IP, string Host, bool LogError, bool CanReload)
     {
-        // Strips any ":port" before the checks below.
-        IP = IP.ChopOffAfter(":");
+        // Strips any ":port" from an IPv4 address before the checks below.
+        if (IP.Split(':').Length == 2) IP = IP.ChopOffAfter(":");
         if (IP.StartsWith("192.168.") || Helper.IsLocalMachine(IP)) return "Local";
         if (!(IsIPAddress(IP))) 
         {
@@ -657,7 +658,7 @@ public static class CountryCodes
         if (Helper.IsMySubDomain(IP)) return "Local";
       
         string ThreeDigitIP = ThreeDigitIPAddress(IP);
-        if (SubDomains.ContainsKey(ThreeDigitIP)) return SubDomains[ThreeDigitIP];
+        lock (SubDomains) if (SubDomains.ContainsKey(ThreeDigitIP)) return SubDomains[ThreeDigitIP];
         
         if (DTCountry == null)
         {
@@ -697,7 +698,7 @@ public static class CountryCodes
                 
                 // SubDomains.Add throws if the prefix is already cached. The empty catch below
                 // swallows this and keeps the country.
-                if (Country.Length > 1) SubDomains.Add(ThreeDigitIP, Country);
+                if (Country.Length > 1) lock (SubDomains) SubDomains.Add(ThreeDigitIP, Country);
                 else if (CanReload) //Fix country
                 {
                     // A row with no usable code is looked up again online. This blocks the caller
@@ -709,7 +710,7 @@ public static class CountryCodes
                     {
                         Dirty = true;
                         R[0]["C2"] = Country;
-                        R[0]["C3"] = Country;
+                        R[0]["C3"] = TwoDigitToThreeDigitCountryCode(Country);
                         R[0]["C"] = CodeToCountryName(Country);
                         AddErrorMessage("Got record and fixed countrycode "+IP+" "+Host, IP);
 
@@ -731,17 +732,16 @@ public static class CountryCodes
     }
     public static void GetNewCountryIP(string IP, string Host)
     {
-        // The target is handed over through static fields, so a second call before the thread
-        // reads them replaces the first.
+        // The thread gets its own target, so a second call before it runs does not replace it.
         NeedToGetIP = IP;
         NeedToGetHost = Host;
 
         string WID = "";
         WhoJsonItem Info = WhoisServer.GetWhois(IP, Host, ref WID, false);
-        Thread T = new Thread(new ThreadStart(GetNewCountryIPNow));
+        Thread T = new Thread(() => GetNewCountryIPNow(IP, Host));
         T.Start(); 
     }
-    public static void GetNewCountryIPNow()
+    public static void GetNewCountryIPNow(string NeedToGetIP, string NeedToGetHost)
     {
         //Try getting it again
         Thread.Sleep(100);
@@ -767,7 +767,7 @@ public static class CountryCodes
     }
     public static void ImportCode()
     {
-        File.Delete("Country.xml");
+        File.Delete(FileName);
         LoadCountry();
         DataTable DT = DTCountry;
         // Expects CSV lines with five fields: from, to, two-letter code, three-letter code and

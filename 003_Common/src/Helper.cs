@@ -150,6 +150,7 @@ public static class Helper
         try{
             RegistryKey Key = Registry.CurrentUser.CreateSubKey(MainProgramName);
             Key.SetValue(Name,Value);
+            Key.Close();
         }
         catch
         {
@@ -209,6 +210,10 @@ public static class Helper
             SaveSetting(Name,Default);
             return(Default);
         }
+        finally
+        {
+            Key.Close();
+        }
     }
     public static bool IsBroadcastOr127(string IP)
     {
@@ -222,7 +227,7 @@ public static class Helper
     {
         if(IsMuiltiCast(IP)) return true;
         if(IsBroadcastOr127(IP))return true;
-        if(M_AllMyIps.IndexOf(IP)>-1)return(true);
+        if((","+M_AllMyIps+",").IndexOf(","+IP+",")>-1)return(true);
         return(false);
     }
     public static bool IsMySubDomain(string IP)
@@ -238,9 +243,8 @@ public static class Helper
     static int LocalPort=54300;
     public static void BindToLocalPort(EndPoint IPE, Socket Soc, string ClientIP, int PortOffset)
     {
-        if(IPE!=null)Soc.Connect(IPE);
         // At most four ports are tried. Bind failures are swallowed, so the socket can end up
-        // unbound.
+        // unbound; it is connected after the bind.
         for(int Loop=1;Loop<5;Loop++){
             try{
                 LocalPort++;
@@ -249,12 +253,13 @@ public static class Helper
                 if(LocalPort > 54399)LocalPort=54301;
                 IPEndPoint localEP = new IPEndPoint(IPAddress.Parse(Helper.MyIP4), LocalPort);
                 Soc.Bind(localEP);
-                return;
+                break;
             }
             catch(Exception)
             {
             }
         }
+        if(IPE!=null)Soc.Connect(IPE);
     }
 
     public static bool IsMySubnet(string DomainOrIP)
@@ -326,7 +331,7 @@ public static class Helper
     }
     public static bool IsMyMachine(string IP4OR6)
     {
-        if(M_AllMyIps.IndexOf(IP4OR6)>-1)return(true);
+        if((","+M_AllMyIps+",").IndexOf(","+IP4OR6+",")>-1)return(true);
         if(IP4OR6==MyIP4)return(true);
         if(IsIpv6IPaddress(IP4OR6))
         {
@@ -461,9 +466,10 @@ public static class Helper
     {
         string IPE="";
         StringBuilder Results=new StringBuilder();
+        TcpClient tcp=null;
         try{
             // Connect to the server
-            TcpClient tcp = new TcpClient(Server, Port);
+            tcp = new TcpClient(Server, Port);
             IPE=tcp.Client.RemoteEndPoint.ToString();
 
         // Get network stream reference and wrap in buffered and text streams
@@ -477,7 +483,7 @@ public static class Helper
 
         // Read from servers
             StreamReader reader = new StreamReader(ns);
-            // Reads lines until the server closes the connection. Any error ends with whatever was
+            // Reads lines until the server closes the connection. Any error gives "", not the part
             // read so far.
             while (!reader.EndOfStream)
                 Results.AppendLine(reader.ReadLine());
@@ -485,6 +491,11 @@ public static class Helper
         catch(Exception Error)
         {
             string K=Error.Message;
+            return("");
+        }
+        finally
+        {
+            if(tcp!=null)tcp.Close();
         }
         return(Results.ToString());
     }
@@ -522,7 +533,7 @@ public static class Helper
 
 
 
-    static string SafeValues=" abcdefghijklmnopqrstuvwxyz!\"£$%^&*()_+=-|<>?:\'#~,./{}[];@~|`";
+    static string SafeValues=" abcdefghijklmnopqrstuvwxyz0123456789!\"£$%^&*()_+=-|<>?:\'#~,./{}[];@~|`";
     public static string CleanData(byte[] MSData, int MaxSize)
     {
         string PostData = "";
@@ -630,6 +641,7 @@ public static class Helper
         catch(System.Exception)
         {
             // Any failure, including HTTP error statuses that GetResponse throws for, gives "".
+            if(HttpWResp!=null)HttpWResp.Close();
             return("");
         }
 
@@ -829,7 +841,7 @@ public static class Helper
         // the same address.
         int Nad=IP.IndexOf("%");
         if(Nad>-1)IP=IP.Substring(0,Nad);
-        if(M_AllMyIps.Length>0 && M_AllMyIps.IndexOf(IP)>-1)return;
+        if(M_AllMyIps.Length>0 && (","+M_AllMyIps+",").IndexOf(","+IP+",")>-1)return;
         // Only IPv4 addresses that are DNS-eligible are listed. The list is comma-separated.
         if (IsIP4Address(IP) && IsDnsEligible)
         {
@@ -942,7 +954,7 @@ public static class Helper
         if(M_AllMyIps.Length==0){string X=DnsSuffix; }//Run once
         string Temp=IP.Split(new char[]{':'})[0];//Remove port on bind address
         if(Temp==MyIP4)return(true);
-        return(M_AllMyIps.IndexOf(Temp)>-1);
+        return((","+M_AllMyIps+",").IndexOf(","+Temp+",")>-1);
     }
 
     public static string AllMyIps

@@ -152,7 +152,9 @@ public static class TimeSchedules {
       } catch {
       }
 
-      // StartTime and EndTime must be decimal columns; the cast fails on other types.
+      // StartTime and EndTime must be decimal columns; the cast fails on other types. A row with
+      // an empty time has no window and is left out.
+      if (DR["StartTime"] == DBNull.Value || DR["EndTime"] == DBNull.Value) continue;
       TimeSchedule t = new TimeSchedule(DR["IP"].ToString(), DR["MachineName"].ToString(), (decimal)DR["StartTime"], (decimal)DR["EndTime"], s, DR["Flags"].ToString());
       // Keys are the row count as a string, so insertion order matches file order.
       d.Add(d.Count.ToString(), t);

@@ -18,6 +18,7 @@ public static class TrackProtectionList
     private static Dictionary<string, TPLUrl> TrackUrls = new Dictionary<string, TPLUrl>();
     private static DateTime LastLoadTime = DateTime.Now;
     private static bool LoadingData = false;
+    private static readonly object LoadLock = new object();
     private static bool CanCopyTPL = false;
 
     #region Protection List FileName and CreateFileWithSample
@@ -453,6 +454,8 @@ public static class TrackProtectionList
             else
                 LoadData();
         }
+        // A load under way is waited for, so its lists are never read while they are filled.
+        lock (LoadLock) { }
         Host = Host.ToLower();
         Url = Url.ToLower();
 
@@ -531,81 +534,89 @@ public static class TrackProtectionList
 
     public static void LoadData()
     {
-        // A second caller during a load waits one second and returns without loading, possibly
-        // while the lists are still half filled.
+        // A second caller during a load waits for it to finish and returns without loading again.
         if (LoadingData)
         {
-            Thread.Sleep(1000);
+            lock (LoadLock) { }
             return;
         }
-        LoadingData = true;
-        Clear();
-        string TPLPath = FileName;
-        // An empty path means the list file could not be created, so all lists stay empty.
-        if (TPLPath.Length == 0)
+        lock (LoadLock)
         {
-            LoadingData = false;
-            return;
+            LoadingData = true;
+            try
+            {
+                Clear();
+                string TPLPath = FileName;
+                // An empty path means the list file could not be created, so all lists stay empty.
+                if (TPLPath.Length == 0)
+                {
+                    LoadingData = false;
+                    return;
+                }
+                // Line endings become "~" before splitting, so a literal "~" in a rule also splits the
+                // line. Everything is lowercased, matching the lowercase host and URL.
+                string[] Lines = File.ReadAllText(TPLPath).Replace(Environment.NewLine, "~").ToLower().Split('~');
+                foreach (string Line in Lines)
+                {
+                    if (Line.StartsWith("#")) continue;
+                    #region Check for a domain
+                    else if (Line.StartsWith("-d "))
+                    {
+                        TPLDomain Dom = new TPLDomain(Line);
+                        if (!TrackBlock.ContainsKey(Dom.Domain))
+                            TrackBlock.Add(Dom.Domain, Dom);
+                        else
+                        {
+                            Dom = TrackBlock[Dom.Domain];
+                            Dom.AddWord(Line);
+                        }
+                    }
+                    else if (Line.StartsWith("+d "))
+                    {
+                        TPLDomain Dom = new TPLDomain(Line);
+                        if (!TrackAllow.ContainsKey(Dom.Domain))
+                            TrackAllow.Add(Dom.Domain, Dom);
+                        else
+                        {
+                            Dom = TrackAllow[Dom.Domain];
+                            Dom.AddWord(Line);
+                        }
+                    }
+                    else if (Line.StartsWith("+p "))
+                    {
+                        TPLDomain Dom = new TPLDomain(Line);
+                        if (!TrackProtected.ContainsKey(Dom.Domain))
+                            TrackProtected.Add(Dom.Domain, Dom);
+                        else
+                        {
+                            Dom = TrackProtected[Dom.Domain];
+                            Dom.AddWord(Line);
+                        }
+                    }
+                    else if (Line.StartsWith("+r "))
+                    {
+                        // Redirect rules keep only the first line per host; later words for the same host
+                        // are not merged.
+                        TPLDomain Dom = new TPLDomain(Line);
+                        if (!TrackRedirectProxy.ContainsKey(Dom.Domain))
+                            TrackRedirectProxy.Add(Dom.Domain, Dom);
+                    }
+                    #endregion
+                    #region Check for a Url with this word
+                    else if (Line.StartsWith("- "))
+                    {
+                        TPLUrl TUrl = new TPLUrl(Line);
+                        if (TUrl.Count > 0)
+                            if (!TrackUrls.ContainsKey(TUrl.Words)) TrackUrls.Add(TUrl.Words, TUrl);
+                    }
+                    #endregion
+                }
+            }
+            finally
+            {
+                LoadingData = false;
+            }
         }
-        // Line endings become "~" before splitting, so a literal "~" in a rule also splits the
-        // line. Everything is lowercased, matching the lowercase host and URL.
-        string[] Lines = File.ReadAllText(TPLPath).Replace(Environment.NewLine, "~").ToLower().Split('~');
-        foreach (string Line in Lines)
-        {
-            if (Line.StartsWith("#")) continue;
-            #region Check for a domain
-            else if (Line.StartsWith("-d "))
-            {
-                TPLDomain Dom = new TPLDomain(Line);
-                if (!TrackBlock.ContainsKey(Dom.Domain))
-                    TrackBlock.Add(Dom.Domain, Dom);
-                else
-                {
-                    Dom = TrackBlock[Dom.Domain];
-                    Dom.AddWord(Line);
-                }
-            }
-            else if (Line.StartsWith("+d "))
-            {
-                TPLDomain Dom = new TPLDomain(Line);
-                if (!TrackAllow.ContainsKey(Dom.Domain))
-                    TrackAllow.Add(Dom.Domain, Dom);
-                else
-                {
-                    Dom = TrackAllow[Dom.Domain];
-                    Dom.AddWord(Line);
-                }
-            }
-            else if (Line.StartsWith("+p "))
-            {
-                TPLDomain Dom = new TPLDomain(Line);
-                if (!TrackProtected.ContainsKey(Dom.Domain))
-                    TrackProtected.Add(Dom.Domain, Dom);
-                else
-                {
-                    Dom = TrackProtected[Dom.Domain];
-                    Dom.AddWord(Line);
-                }
-            }
-            else if (Line.StartsWith("+r "))
-            {
-                // Redirect rules keep only the first line per host; later words for the same host
-                // are not merged.
-                TPLDomain Dom = new TPLDomain(Line);
-                if (!TrackRedirectProxy.ContainsKey(Dom.Domain))
-                    TrackRedirectProxy.Add(Dom.Domain, Dom);
-            }
-            #endregion
-            #region Check for a Url with this word
-            else if (Line.StartsWith("- "))
-            {
-                TPLUrl TUrl = new TPLUrl(Line);
-                if (TUrl.Count > 0)
-                    if (!TrackUrls.ContainsKey(TUrl.Words)) TrackUrls.Add(TUrl.Words, TUrl);
-            }
-            #endregion
-        }
-        LoadingData = false;
         LastLoadTime = DateTime.Now;
     }
 

@@ -161,7 +161,7 @@ namespace Common
                 }
 
                 long IPFrom = Helper.IPtoLonger(StringNetRange);
-                long IPto = IPFrom + NumberOfIPsInThisNetmaskgs; // should be big enough to include the newtmask
+                long IPto = IPFrom + NumberOfIPsInThisNetmaskgs - 1; // the last address of the netmask
                 NetRange = Helper.Long2IP(IPFrom) + " - " + Helper.Long2IP(IPto);
 
             }
