@@ -365,92 +365,100 @@ namespace DnsServer
 
         public static void ReStartCache(bool LogMessage)
         {
-            // A second caller during a rebuild waits one second and returns without waiting for
-            // the rebuild to finish, so it may still see a partly filled cache.
+            // A second caller during a rebuild waits for it to finish, so it never goes on with a
+            // cache that is not built yet.
             if (CacheIsStarting)
             {
-                Thread.Sleep(0x3e8);
+                lock (CacheStartLock) { }
             }
             else
             {
-                CacheIsStarting = true;
-                CountryCodes.MyIP = Helper.MyIP4;
-                // The stored public IP is used until a live check replaces it; the same default
-                // value is treated as "not known" in GetCacheLookup.
-                Helper.MyPublicIP = LoadSetting("MyPublicIPAddress", "4.3.2.1");
-                // A new dictionary replaces the old one, so entries only in memory are lost unless
-                // saved first. Keys ignore case.
-                CacheLookup = new Dictionary<string, Lookup>(StringComparer.OrdinalIgnoreCase);
-                // Local entries are added before the disk cache is loaded; since LoadDNSLookups
-                // skips hosts already present, these always take precedence over saved rows.
-                if ((Helper.DhcpServerIP.Length > 0) && (Helper.DnsSuffix.Length > 0))
+                lock (CacheStartLock)
                 {
-                    AddCacheLookup(Helper.DhcpServerIP, Helper.DnsSuffix, LookupTypes.Local, Helper.DnsSuffix, 0, WhoisModes.NA, "", null, null);
-                }
-                if (RedirectBlockIP.Length > 0)
-                {
-                    AddCacheLookup(RedirectBlockIP, "Blocker", LookupTypes.Local, Helper.DnsSuffix, 0, WhoisModes.NA, "", null, null);
-                }
-                AddCacheLookup(Helper.MyPublicIP, "mypublicip", LookupTypes.Local, Helper.DnsSuffix, 0, WhoisModes.NA, "", null, null);
-                AddCacheLookup("127.0.0.1", "localhost", LookupTypes.Local, Helper.DnsSuffix, 0, WhoisModes.NA, "", null, null);
-                // The machine name is lower-cased to match how MachineNames stores names.
-                AddCacheLookup(Helper.MyIP4, Environment.MachineName.ToLower(), LookupTypes.Local, Helper.DnsSuffix, 0, WhoisModes.NA, "", null, null);
-                // The suffixed name is added only when a real DNS suffix is known; "unknown" marks
-                // a suffix that was not found.
-                if ((Helper.DnsSuffix.Length > 0) && (Helper.DnsSuffix.ToLower() != "unknown"))
-                {
-                    AddCacheLookup(Helper.MyIP4, Environment.MachineName.ToLower() + "." + Helper.DnsSuffix.ToLower(), LookupTypes.Local, Helper.DnsSuffix, 0, WhoisModes.NA, "", null, null);
-                }
-                LoadDNSLookups();
-                Dictionary<string, string> dictionary = LoadDic(Helper.RootPath + "MachineNames.xml");
-                // MachineNames is rebuilt from the scheduler's machine list first, then gaps are
-                // filled from the saved file, so live data wins over saved data.
-                MachineNames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                Dictionary<string, string> machineIPs = TimeSchedules.GetMachineIPs();
-                DNSHelper.LoadHostFileData(true);
-                foreach (string str in machineIPs.Keys)
-                {
-                    if (!MachineNames.ContainsKey(str))
-                    {
-                        MachineNames.Add(str, machineIPs[str]);
-                    }
-                    else
-                    {
-                        MachineNames[str] = machineIPs[str];
-                    }
-                }
-                if (File.Exists(Helper.RootPath + "NoCache.txt"))
-                {
+                    CacheIsStarting = true;
                     try
                     {
-                        // The no-cache list is lower-cased to match the lower-cased host probed in
-                        // GetCacheLookup; read errors leave the earlier list in place.
-                        NoCacheList = File.ReadAllText(Helper.RootPath + "NoCache.txt").ToLower();
-                    }
-                    catch (Exception)
-                    {
-                    }
-                }
-                foreach (string str3 in dictionary.Keys)
-                {
-                    string str4 = dictionary[str3];
-                    // Saved names that are "unknown" or start with "unknown." are skipped so a
-                    // failed earlier resolution is not reloaded as a name.
-                    if ((str4.ToLower() != "unknown") && !str4.ToLower().StartsWith("unknown."))
-                    {
-                        if (!MachineNames.ContainsKey(str3))
+                        CountryCodes.MyIP = Helper.MyIP4;
+                        // The stored public IP is used until a live check replaces it; the same default
+                        // value is treated as "not known" in GetCacheLookup.
+                        Helper.MyPublicIP = LoadSetting("MyPublicIPAddress", "4.3.2.1");
+                        // A new dictionary replaces the old one, so entries only in memory are lost unless
+                        // saved first. Keys ignore case.
+                        CacheLookup = new Dictionary<string, Lookup>(StringComparer.OrdinalIgnoreCase);
+                        // Local entries are added before the disk cache is loaded; since LoadDNSLookups
+                        // skips hosts already present, these always take precedence over saved rows.
+                        if ((Helper.DhcpServerIP.Length > 0) && (Helper.DnsSuffix.Length > 0))
                         {
-                            MachineNames.Add(str3, str4);
+                            AddCacheLookup(Helper.DhcpServerIP, Helper.DnsSuffix, LookupTypes.Local, Helper.DnsSuffix, 0, WhoisModes.NA, "", null, null);
+                        }
+                        if (RedirectBlockIP.Length > 0)
+                        {
+                            AddCacheLookup(RedirectBlockIP, "Blocker", LookupTypes.Local, Helper.DnsSuffix, 0, WhoisModes.NA, "", null, null);
+                        }
+                        AddCacheLookup(Helper.MyPublicIP, "mypublicip", LookupTypes.Local, Helper.DnsSuffix, 0, WhoisModes.NA, "", null, null);
+                        AddCacheLookup("127.0.0.1", "localhost", LookupTypes.Local, Helper.DnsSuffix, 0, WhoisModes.NA, "", null, null);
+                        // The machine name is lower-cased to match how MachineNames stores names.
+                        AddCacheLookup(Helper.MyIP4, Environment.MachineName.ToLower(), LookupTypes.Local, Helper.DnsSuffix, 0, WhoisModes.NA, "", null, null);
+                        // The suffixed name is added only when a real DNS suffix is known; "unknown" marks
+                        // a suffix that was not found.
+                        if ((Helper.DnsSuffix.Length > 0) && (Helper.DnsSuffix.ToLower() != "unknown"))
+                        {
+                            AddCacheLookup(Helper.MyIP4, Environment.MachineName.ToLower() + "." + Helper.DnsSuffix.ToLower(), LookupTypes.Local, Helper.DnsSuffix, 0, WhoisModes.NA, "", null, null);
+                        }
+                        LoadDNSLookups();
+                        Dictionary<string, string> dictionary = LoadDic(Helper.RootPath + "MachineNames.xml");
+                        // MachineNames is rebuilt from the scheduler's machine list first, then gaps are
+                        // filled from the saved file, so live data wins over saved data.
+                        MachineNames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                        Dictionary<string, string> machineIPs = TimeSchedules.GetMachineIPs();
+                        DNSHelper.LoadHostFileData(true);
+                        foreach (string str in machineIPs.Keys)
+                        {
+                            if (!MachineNames.ContainsKey(str))
+                            {
+                                MachineNames.Add(str, machineIPs[str]);
+                            }
+                            else
+                            {
+                                MachineNames[str] = machineIPs[str];
+                            }
+                        }
+                        if (File.Exists(Helper.RootPath + "NoCache.txt"))
+                        {
+                            try
+                            {
+                                // The no-cache list is lower-cased to match the lower-cased host probed in
+                                // GetCacheLookup; read errors leave the earlier list in place.
+                                NoCacheList = File.ReadAllText(Helper.RootPath + "NoCache.txt").ToLower();
+                            }
+                            catch (Exception)
+                            {
+                            }
+                        }
+                        foreach (string str3 in dictionary.Keys)
+                        {
+                            string str4 = dictionary[str3];
+                            // Saved names that are "unknown" or start with "unknown." are skipped so a
+                            // failed earlier resolution is not reloaded as a name.
+                            if ((str4.ToLower() != "unknown") && !str4.ToLower().StartsWith("unknown."))
+                            {
+                                if (!MachineNames.ContainsKey(str3))
+                                {
+                                    MachineNames.Add(str3, str4);
+                                }
+                            }
+                        }
+                        if (LogMessage)
+                        {
+                            Service.LogMessage(null, "Cache Loaded " + CacheLookup.Count + " lookup's", SessionState.ServerMsg, "", "0.0.0.0");
                         }
                     }
+                    finally
+                    {
+                        // The flag is cleared even if a step above throws.
+                        CacheIsStarting = false;
+                    }
                 }
-                if (LogMessage)
-                {
-                    Service.LogMessage(null, "Cache Loaded " + CacheLookup.Count + " lookup's", SessionState.ServerMsg, "", "0.0.0.0");
-                }
-                // The flag is cleared only on normal completion; if any step above throws, later
-                // callers keep taking the one-second wait branch.
-                CacheIsStarting = false;
             }
         }
 
@@ -1955,6 +1963,7 @@ namespace DnsServer
         /// </summary>
         private static string LastExceptionMessage = "";
         private static bool CacheIsStarting = false;
+        private static readonly object CacheStartLock = new object();
         private static string LastMsg = "";
         private static bool RefreshHostsRunning = false;
         private static Lookup LastHostLookup = new Lookup("127.0.0.1", "", "localhost", "", 0, WhoisModes.NA, LookupTypes.Local, "N/A");

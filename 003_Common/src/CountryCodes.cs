@@ -14,6 +14,7 @@ using Common;
 public static class CountryCodes
 {
     static bool LoadingNewCountry = false;
+    static readonly object NewCountryLock = new object();
     static int LoadNewCountyErrorCount = 0;
     /// <summary>
     /// Caches the answer per /24 prefix (for example "10.1.2."), so later lookups in the same block
@@ -325,14 +326,17 @@ public static class CountryCodes
             string ExistingCountry= GetCountry(IP, Host,LogError,true);
             if (ExistingCountry.Length > 0) return ExistingCountry;
         }
-        // Lookups are run one at a time by polling a flag. The flag is not locked, so two threads
-        // can pass together.
+        // Lookups are run one at a time: callers poll a flag that is set and cleared under a lock.
         while (LoadingNewCountry) { Thread.Sleep(1000); }
-        NeedToSleep = true;
-        LoadingNewCountry = true;
-        string URL = CountryCodeUrl + IP;
-        string Body=TalkToServer(IP, true);
-        LoadingNewCountry = false;
+        string Body;
+        lock (NewCountryLock)
+        {
+            NeedToSleep = true;
+            LoadingNewCountry = true;
+            string URL = CountryCodeUrl + IP;
+            Body=TalkToServer(IP, true);
+            LoadingNewCountry = false;
+        }
         // Only a body of 2 to 4 characters is taken as a country code. Anything else counts as a
         // failure.
         if (Body.Length > 1 && Body.Length < 5)
@@ -772,25 +776,27 @@ public static class CountryCodes
         DataTable DT = DTCountry;
         // Expects CSV lines with five fields: from, to, two-letter code, three-letter code and
         // name, each of which may be quoted.
-        StreamReader SR = new StreamReader("c:\\ZoneBlock\\ip-to-country2012.csv");
-        Dirty = true;
-        while (!SR.EndOfStream)
+        using (StreamReader SR = new StreamReader("c:\\ZoneBlock\\ip-to-country2012.csv"))
         {
-            string Line = SR.ReadLine();
-            string[] Bits = Line.Split(',');
-            string IPFrom = Bits[0].Replace("\"", "");
-            string IPTo = Bits[1].Replace("\"", "");
-            string C2 = Bits[2].Replace("\"", "");
-            string C3 = Bits[3].Replace("\"", "");
-            string Country = Bits[4].Replace("\"", "");
+            Dirty = true;
+            while (!SR.EndOfStream)
+            {
+                string Line = SR.ReadLine();
+                string[] Bits = Line.Split(',');
+                string IPFrom = Bits[0].Replace("\"", "");
+                string IPTo = Bits[1].Replace("\"", "");
+                string C2 = Bits[2].Replace("\"", "");
+                string C3 = Bits[3].Replace("\"", "");
+                string Country = Bits[4].Replace("\"", "");
 
-            DataRow NewRow = DT.NewRow();
-            NewRow["F"] = IPFrom;
-            NewRow["T"] = IPTo;
-            NewRow["C2"] = C2;
-            NewRow["C3"] = C3;
-            NewRow["C"] = Country;
-            DT.Rows.Add(NewRow);
+                DataRow NewRow = DT.NewRow();
+                NewRow["F"] = IPFrom;
+                NewRow["T"] = IPTo;
+                NewRow["C2"] = C2;
+                NewRow["C3"] = C3;
+                NewRow["C"] = Country;
+                DT.Rows.Add(NewRow);
+            }
         }
         SaveCountryCodes();
     }

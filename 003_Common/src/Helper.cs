@@ -297,16 +297,15 @@ public static class Helper
     static string M_Message="";
     public static void ShowMessage(string Message, string Title, MessageBoxIcon Icon)
     {
-        // The values are stored in static fields for the new thread to read. The box shows on its
-        // own thread so the caller is not blocked. A second call made before the thread reads them
-        // replaces them.
+        // The box shows on its own thread so the caller is not blocked; the thread gets its own
+        // values, so a second call made before it runs does not replace them.
         M_Title=Title;
         M_Message=Message;
         M_Icon=Icon;
-        Thread T=new Thread(ShowMessageNow);
+        Thread T=new Thread(()=>ShowMessageNow(Message,Title,Icon));
         T.Start();
     }
-    private static void ShowMessageNow()
+    private static void ShowMessageNow(string M_Message, string M_Title, MessageBoxIcon M_Icon)
     {
         MessageBox.Show(M_Message,M_Title,MessageBoxButtons.OK, M_Icon);
     }

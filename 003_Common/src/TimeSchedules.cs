@@ -42,31 +42,37 @@ public static class TimeSchedules {
       System.Threading.Thread.Sleep(500);
     }
     MachineName = MachineName.ToLower().Trim();
-    // Results are cached for five minutes per machine name; the cache ignores the address, so a
-    // different IP with the same name gets the cached answer.
-    if (MachineName == LastMachineName && DateTime.Now < LastReloadTime) {
-      Flags = LastFlags;
-      return LastScheduleActions;
-    }
-    LastReloadTime = DateTime.Now.AddMinutes(5);
-    // Rules are checked in file order and the first non-None, non-Off action wins.
-    foreach (TimeSchedule ts in Schedules.Values) {
-      ScheduleActions sa = ts.TimeAction(IP, MachineName);
-      if (sa != ScheduleActions.None && sa != ScheduleActions.Off){
-        Flags = ts.Flags;
-        LastFlags = ts.Flags;
-        LastMachineName = MachineName;
-        LastScheduleActions = sa;
-        return sa;
+    // The cache fields are read and written together under the lock, so each caller gets the
+    // answer for its own machine.
+    lock (CacheLock) {
+      // Results are cached for five minutes per machine name; the cache ignores the address, so a
+      // different IP with the same name gets the cached answer.
+      if (MachineName == LastMachineName && DateTime.Now < LastReloadTime) {
+        Flags = LastFlags;
+        return LastScheduleActions;
       }
+      LastReloadTime = DateTime.Now.AddMinutes(5);
+      // Rules are checked in file order and the first non-None, non-Off action wins.
+      foreach (TimeSchedule ts in Schedules.Values) {
+        ScheduleActions sa = ts.TimeAction(IP, MachineName);
+        if (sa != ScheduleActions.None && sa != ScheduleActions.Off){
+          Flags = ts.Flags;
+          LastFlags = ts.Flags;
+          LastMachineName = MachineName;
+          LastScheduleActions = sa;
+          return sa;
+        }
+      }
+      LastFlags = "";
+      LastMachineName = MachineName;
+      LastScheduleActions = ScheduleActions.None;
+      return ScheduleActions.None;
     }
-    LastFlags = "";
-    LastMachineName = MachineName;
-    LastScheduleActions = ScheduleActions.None;
-    return ScheduleActions.None;
   }
   static Dictionary<string, TimeSchedule> Schedules = null;
   static bool LoadingData = false;
+  static readonly object LoadLock = new object();
+  static readonly object CacheLock = new object();
   static string LastMachineName = "";
   static string LastFlags = "";
   static ScheduleActions LastScheduleActions = ScheduleActions.None;
@@ -110,58 +116,61 @@ public static class TimeSchedules {
   /// </summary>
   public static DataTable LoadData()
   {
-    LoadingData = true;
-    Dictionary<string, TimeSchedule> d = new Dictionary<string, TimeSchedule>();
-    DataTable DT = new DataTable("Data");
-    if (!File.Exists(FileName)){
+    // One load at a time, so two first lookups never write the new file together.
+    lock (LoadLock) {
+      LoadingData = true;
+      Dictionary<string, TimeSchedule> d = new Dictionary<string, TimeSchedule>();
+      DataTable DT = new DataTable("Data");
+      if (!File.Exists(FileName)){
 
-      DT.Columns.Add(new DataColumn("IP", typeof(string)));
-      DT.Columns.Add(new DataColumn("MachineName", typeof(string)));
-      DT.Columns.Add(new DataColumn("StartTime", typeof(decimal)));
-      DT.Columns.Add(new DataColumn("EndTime", typeof(decimal)));
-      DT.Columns.Add(new DataColumn("Action", typeof(string)));
-      DT.Columns.Add(new DataColumn("Flags", typeof(string)));
+        DT.Columns.Add(new DataColumn("IP", typeof(string)));
+        DT.Columns.Add(new DataColumn("MachineName", typeof(string)));
+        DT.Columns.Add(new DataColumn("StartTime", typeof(decimal)));
+        DT.Columns.Add(new DataColumn("EndTime", typeof(decimal)));
+        DT.Columns.Add(new DataColumn("Action", typeof(string)));
+        DT.Columns.Add(new DataColumn("Flags", typeof(string)));
 
-      DT.Columns["IP"].DefaultValue="127.0.0.1";
-      DT.Columns["MachineName"].DefaultValue=Environment.MachineName;
-      DT.Columns["StartTime"].DefaultValue=6.45M;
-      DT.Columns["EndTime"].DefaultValue=23.45M;
-      DT.Columns["Action"].DefaultValue="None";
-      DT.Columns["Flags"].DefaultValue="UA,IP,EXE,SSL";
+        DT.Columns["IP"].DefaultValue="127.0.0.1";
+        DT.Columns["MachineName"].DefaultValue=Environment.MachineName;
+        DT.Columns["StartTime"].DefaultValue=6.45M;
+        DT.Columns["EndTime"].DefaultValue=23.45M;
+        DT.Columns["Action"].DefaultValue="None";
+        DT.Columns["Flags"].DefaultValue="UA,IP,EXE,SSL";
 
-      DataRow DR;
+        DataRow DR;
 
-      DR = DT.NewRow();
-      DR["IP"] ="127.0.0.1";
-      DR["MachineName"] = Environment.MachineName;
-      DR["StartTime"] = 6.45M;
-      DR["EndTime"] = 23.45M;
-      DR["Action"] = "None";
-      DR["Flags"] = "UA";
-      DT.Rows.Add(DR);
+        DR = DT.NewRow();
+        DR["IP"] ="127.0.0.1";
+        DR["MachineName"] = Environment.MachineName;
+        DR["StartTime"] = 6.45M;
+        DR["EndTime"] = 23.45M;
+        DR["Action"] = "None";
+        DR["Flags"] = "UA";
+        DT.Rows.Add(DR);
 
-      DT.WriteXml(FileName, XmlWriteMode.WriteSchema);
-      System.Threading.Thread.Sleep(500);
-    } else DT.ReadXml(FileName);
+        DT.WriteXml(FileName, XmlWriteMode.WriteSchema);
+        System.Threading.Thread.Sleep(500);
+      } else DT.ReadXml(FileName);
 
-    foreach (object o in DT.Rows) {
-      DataRow DR = (DataRow)o;
-      ScheduleActions s = ScheduleActions.None;
-      try {
-       s = (ScheduleActions)Enum.Parse(typeof(ScheduleActions), DR["Action"].ToString());
-      } catch {
+      foreach (object o in DT.Rows) {
+        DataRow DR = (DataRow)o;
+        ScheduleActions s = ScheduleActions.None;
+        try {
+         s = (ScheduleActions)Enum.Parse(typeof(ScheduleActions), DR["Action"].ToString());
+        } catch {
+        }
+
+        // StartTime and EndTime must be decimal columns; the cast fails on other types. A row with
+        // an empty time has no window and is left out.
+        if (DR["StartTime"] == DBNull.Value || DR["EndTime"] == DBNull.Value) continue;
+        TimeSchedule t = new TimeSchedule(DR["IP"].ToString(), DR["MachineName"].ToString(), (decimal)DR["StartTime"], (decimal)DR["EndTime"], s, DR["Flags"].ToString());
+        // Keys are the row count as a string, so insertion order matches file order.
+        d.Add(d.Count.ToString(), t);
       }
-
-      // StartTime and EndTime must be decimal columns; the cast fails on other types. A row with
-      // an empty time has no window and is left out.
-      if (DR["StartTime"] == DBNull.Value || DR["EndTime"] == DBNull.Value) continue;
-      TimeSchedule t = new TimeSchedule(DR["IP"].ToString(), DR["MachineName"].ToString(), (decimal)DR["StartTime"], (decimal)DR["EndTime"], s, DR["Flags"].ToString());
-      // Keys are the row count as a string, so insertion order matches file order.
-      d.Add(d.Count.ToString(), t);
+      Schedules = d;
+      LoadingData = false;
+      return DT;
     }
-    Schedules = d;
-    LoadingData = false;
-    return DT;
   }
 
   private class TimeSchedule {

@@ -71,6 +71,7 @@ public static class TrackProtectionList
     {
         RegistryKey key = Registry.CurrentUser.CreateSubKey("TrackingProtection");
         key.SetValue(Name, Value);
+        key.Close();
     }
 
     /// <summary>
@@ -87,6 +88,10 @@ public static class TrackProtectionList
         {
             SaveSetting(Name, Default);
             return Default;
+        }
+        finally
+        {
+            key.Close();
         }
     }
     #endregion
