@@ -520,6 +520,7 @@ namespace DnsApp
             // 
             // CboDnsServers
             // 
+            this.CboDnsServers.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.CboDnsServers.Name = "CboDnsServers";
             this.CboDnsServers.Size = new System.Drawing.Size(132, 28);
             this.CboDnsServers.Click += new System.EventHandler(this.CboDnsServers_Click);
