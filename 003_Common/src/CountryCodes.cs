@@ -571,6 +571,7 @@ public static class CountryCodes
                 R[0]["C2"] = Info.C2;
                 R[0]["C3"] = Info.C3;
                 R[0]["C"] = Info.Country;
+                Dirty = true;
             }
             if (Info.IP == IP && Info.RangeSize == RangeSize)
             {
