@@ -1393,7 +1393,6 @@ namespace DnsServer
                 }
                 catch { }
                 // Each background lookup gets its own IP, so two started together resolve both.
-                LocalMachineIP = IP;
                 ThreadManager.GetThread(() => GetLocalHost(IP), ThreadPriority.Normal, 30, true, "GetLocalHost");
                 return IP;
             }
@@ -1968,7 +1967,6 @@ namespace DnsServer
         private static bool RefreshHostsRunning = false;
         private static Lookup LastHostLookup = new Lookup("127.0.0.1", "", "localhost", "", 0, WhoisModes.NA, LookupTypes.Local, "N/A");
         private static Lookup LastIPLookup = new Lookup("127.0.0.1", "", "localhost", "", 0, WhoisModes.NA, LookupTypes.Local, "N/A");
-        private static string LocalMachineIP = "";
         public static string ServerIP = "8.8.8.8";
         public static string ProxyIP1 = "127.0.0.1";
         public static string ProxyIP2 = "127.0.0.1";

@@ -521,8 +521,6 @@ public static class CountryCodes
     /// A one-entry cache of the last row found. It starts out covering only 1.2.3.4.
     /// </summary>
     static CountryItem LastCountry = new CountryItem("1.2.3.4", 0, "");
-    static string NeedToGetIP = "";
-    static string NeedToGetHost = "";
     public static CountryItem GetOrAddCountry(string IP, string Host, long RangeSize, string C2)
     {
         if (DTCountry == null)
@@ -738,9 +736,6 @@ public static class CountryCodes
     public static void GetNewCountryIP(string IP, string Host)
     {
         // The thread gets its own target, so a second call before it runs does not replace it.
-        NeedToGetIP = IP;
-        NeedToGetHost = Host;
-
         string WID = "";
         WhoJsonItem Info = WhoisServer.GetWhois(IP, Host, ref WID, false);
         Thread T = new Thread(() => GetNewCountryIPNow(IP, Host));

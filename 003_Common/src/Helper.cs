@@ -293,23 +293,17 @@ public static class Helper
             return(Environment.CurrentDirectory.Substring(0,s)+Path.DirectorySeparatorChar);
         }
     }
-    static string M_Title="";
-    static string M_Message="";
     public static void ShowMessage(string Message, string Title, MessageBoxIcon Icon)
     {
         // The box shows on its own thread so the caller is not blocked; the thread gets its own
         // values, so a second call made before it runs does not replace them.
-        M_Title=Title;
-        M_Message=Message;
-        M_Icon=Icon;
         Thread T=new Thread(()=>ShowMessageNow(Message,Title,Icon));
         T.Start();
     }
-    private static void ShowMessageNow(string M_Message, string M_Title, MessageBoxIcon M_Icon)
+    private static void ShowMessageNow(string Message, string Title, MessageBoxIcon Icon)
     {
-        MessageBox.Show(M_Message,M_Title,MessageBoxButtons.OK, M_Icon);
+        MessageBox.Show(Message,Title,MessageBoxButtons.OK, Icon);
     }
-    static MessageBoxIcon M_Icon=MessageBoxIcon.Information;
 
     public static string GetSHA1Code(FileInfo Info)
     {
