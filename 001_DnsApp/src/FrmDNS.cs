@@ -75,33 +75,21 @@ namespace DnsApp
 			}
 			// Each server value is in host:port form; without a port, 53 is taken. A port that is
 			// not a number leaves ServerPort at 0.
-			string IP_Requested = LServer.Value.Split(new char[]
-			{
-				':'
-			})[0];
+			string IP_Requested = LServer.Value.Split(':')[0];
 			string RedirectIP = Helper.GetProperty("ProxyServer1", "127.0.0.1");
 			string RedirectIP2 = Helper.GetProperty("ProxyServer2", "");
 			int ServerPort;
-			int.TryParse((LServer.Value + ":53").Split(new char[]
-			{
-				':'
-			})[1], out ServerPort);
+			int.TryParse((LServer.Value + ":53").Split(':')[1], out ServerPort);
 			// This accepts an empty string, or any text with exactly four dot-separated parts and
 			// no colon. Empty is allowed so that the second proxy can be left unset.
-			bool IsIPAddress = (RedirectIP.Length == 0 || RedirectIP.Split(new char[]
-			{
-				'.'
-			}).Length == 4) && RedirectIP.IndexOf(":") <= -1;
+			bool IsIPAddress = (RedirectIP.Length == 0 || RedirectIP.Split('.').Length == 4) && RedirectIP.IndexOf(":") <= -1;
 			if (!IsIPAddress)
 			{
 				MessageBox.Show("Please enter a valid redirect ip, default is 127.0.0.1", "Invalid address");
 			}
 			else
 			{
-				bool IsIPAddress2 = (RedirectIP2.Length == 0 || RedirectIP2.Split(new char[]
-				{
-					'.'
-				}).Length == 4) && RedirectIP2.IndexOf(":") <= -1;
+				bool IsIPAddress2 = (RedirectIP2.Length == 0 || RedirectIP2.Split('.').Length == 4) && RedirectIP2.IndexOf(":") <= -1;
 				if (!IsIPAddress2)
 				{
 					MessageBox.Show("Please enter a valid redirect ip, default is 127.0.0.1", "Invalid address");
@@ -224,12 +212,9 @@ namespace DnsApp
 			foreach (int i in NewList.Keys)
 			{
 				bool AddSession = true;
-				Session OldSess = NewList[i];
-				System.Collections.IEnumerator enumerator = this.LviewDNS.Items.GetEnumerator();
-				while (enumerator.MoveNext())
+				Session NewSess = NewList[i];
+				foreach (ListViewItem lSub in this.LviewDNS.Items)
 				{
-					ListViewItem lSub = (ListViewItem)enumerator.Current;
-					bool simple = false;
 					if (lSub.Tag == null && lSub.SubItems[11].Text.Length == 0)
 					{
 						lSub.SubItems[11].Text = "NULL";
@@ -240,28 +225,27 @@ namespace DnsApp
 						// On a match, the new lookup's Hits are added to the row's Count, or 1 is
 						// added when Hits is 0. Column 6 is then rewritten with the latest machine
 						// and time.
-						if (simple = (TheSess.Key == OldSess.Key))
+						if (TheSess.Key == NewSess.Key)
 						{
 							AddSession = false;
-							if (OldSess.Hits > 0)
+							if (NewSess.Hits > 0)
 							{
-								TheSess.Count += OldSess.Hits;
+								TheSess.Count += NewSess.Hits;
 							}
 							else
 							{
 								TheSess.Count++;
 							}
 							lSub.SubItems[5].Text = TheSess.Count.ToString();
-							lSub.SubItems[6].Text = OldSess.MachineName + ":" + OldSess.SessionTime.ToShortTimeString() + "    " + OldSess.MachineIP;
-							if (OldSess.ReverseLookup.Length > 0 && lSub.SubItems[11].Text.Length == 0)
+							lSub.SubItems[6].Text = NewSess.MachineName + ":" + NewSess.SessionTime.ToShortTimeString() + "    " + NewSess.MachineIP;
+							if (NewSess.ReverseLookup.Length > 0 && lSub.SubItems[11].Text.Length == 0)
 							{
-								lSub.SubItems[11].Text = OldSess.ReverseLookup;
+								lSub.SubItems[11].Text = NewSess.ReverseLookup;
 							}
 							// When a row held a whois-redirect state and a later lookup for the
 							// same key comes back as DomainAlias or RevHit, the row is promoted to
 							// Allow. Its icon is set to 38, the same index ImageIndex gives Allow.
-							simple = ((TheSess.State == SessionState.WhoisRedirect || TheSess.State == SessionState.WhoisRedirect2) && (OldSess.State == SessionState.DomainAlias || OldSess.State == SessionState.RevHit));
-							if (simple)
+							if ((TheSess.State == SessionState.WhoisRedirect || TheSess.State == SessionState.WhoisRedirect2) && (NewSess.State == SessionState.DomainAlias || NewSess.State == SessionState.RevHit))
 							{
 								TheSess.State = SessionState.Allow;
 								if (TheSess.Rule == Rules.None)
@@ -269,15 +253,14 @@ namespace DnsApp
 									lSub.ForeColor = Color.Green;
 								}
 								lSub.ImageIndex = 38;
-								lSub.SubItems[4].Text = TheSess.State.ToString() + " (" + OldSess.Hits + ")";
+								lSub.SubItems[4].Text = TheSess.State.ToString() + " (" + NewSess.Hits + ")";
 								AddSession = false;
 							}
 							else
 							{
-								simple = (TheSess.State == SessionState.Allow && (OldSess.State == SessionState.DomainAlias || OldSess.State == SessionState.WhoisRedirect || OldSess.State == SessionState.WhoisRedirect2));
-								if (simple)
+								if (TheSess.State == SessionState.Allow && (NewSess.State == SessionState.DomainAlias || NewSess.State == SessionState.WhoisRedirect || NewSess.State == SessionState.WhoisRedirect2))
 								{
-									lSub.SubItems[4].Text = TheSess.State.ToString() + " (" + OldSess.Hits + ")";
+									lSub.SubItems[4].Text = TheSess.State.ToString() + " (" + NewSess.Hits + ")";
 									AddSession = false;
 								}
 							}
@@ -290,12 +273,10 @@ namespace DnsApp
 					this.SessionCount++;
 					// Fifteen sub-items, one per designer column. BindSession writes indexes 0 to
 					// 14, so adding a column means growing this array too.
-					string[] trans = new string[15];
-					string[] array = trans;
-					ListViewItem LView = new ListViewItem(array);
+					ListViewItem LView = new ListViewItem(new string[15]);
 					// A number of 1 or more makes BindSession store the session in Tag, which is
 					// what lets later lookups merge into this row.
-					this.BindSession(OldSess, LView, this.SessionCount);
+					this.BindSession(NewSess, LView, this.SessionCount);
 					this.LviewDNS.Items.Add(LView);
 					this.TestAutoScroll();
 				}
@@ -306,30 +287,25 @@ namespace DnsApp
 		private void ShowNewSessionsOld()
 		{
 			Dictionary<int, Session> NewList = Service.GetNewSessions();
-			int key;
-			foreach (int i in NewList.Keys)
+			foreach (int key in NewList.Keys)
 			{
-				key = i;
 				bool AddSession = true;
 				Session TestSess = NewList[key];
-				System.Collections.IEnumerator enumerator = this.LviewDNS.Items.GetEnumerator();
-				while (enumerator.MoveNext())
+				foreach (ListViewItem lSub in this.LviewDNS.Items)
 				{
-					ListViewItem lSub = (ListViewItem)enumerator.Current;
-					bool simple = false;
 					if (lSub.Tag != null)
 					{
 						Session TheSess = (Session)lSub.Tag;
-						if (simple = (TheSess.HostRequested == TestSess.HostRequested))
+						if (TheSess.HostRequested == TestSess.HostRequested)
 						{
-							if (simple = ((TheSess.State == SessionState.WhoisRedirect2 && TestSess.State == SessionState.WhoisRedirect2) || (TheSess.State == SessionState.WhoisRedirect && TestSess.State == SessionState.WhoisRedirect)))
+							if ((TheSess.State == SessionState.WhoisRedirect2 && TestSess.State == SessionState.WhoisRedirect2) || (TheSess.State == SessionState.WhoisRedirect && TestSess.State == SessionState.WhoisRedirect))
 							{
 								lSub.SubItems[4].Text = TheSess.State.ToString() + " (" + TestSess.Hits + ")";
 								AddSession = false;
 							}
 							else
 							{
-								if (simple = ((TheSess.State == SessionState.WhoisRedirect2 || TheSess.State == SessionState.WhoisRedirect) && (TestSess.State == SessionState.DomainAlias || TestSess.State == SessionState.RevHit)))
+								if ((TheSess.State == SessionState.WhoisRedirect2 || TheSess.State == SessionState.WhoisRedirect) && (TestSess.State == SessionState.DomainAlias || TestSess.State == SessionState.RevHit))
 								{
 									TheSess.State = SessionState.Allow;
 									if (TheSess.Rule == Rules.None)
@@ -342,8 +318,7 @@ namespace DnsApp
 								}
 								else
 								{
-									simple = (TheSess.State == SessionState.Allow && (TestSess.State == SessionState.DomainAlias || TestSess.State == SessionState.WhoisRedirect || TestSess.State == SessionState.WhoisRedirect2));
-									if (simple)
+									if (TheSess.State == SessionState.Allow && (TestSess.State == SessionState.DomainAlias || TestSess.State == SessionState.WhoisRedirect || TestSess.State == SessionState.WhoisRedirect2))
 									{
 										lSub.SubItems[4].Text = TheSess.State.ToString() + " (" + TestSess.Hits + ")";
 										AddSession = false;
@@ -352,8 +327,7 @@ namespace DnsApp
 							}
 						}
 						TimeSpan TT = DateTime.Now - TheSess.SessionTime;
-						simple = (TT.TotalSeconds > 60.0);
-						if (simple)
+						if (TT.TotalSeconds > 60.0)
 						{
 							lSub.Tag = null;
 						}
@@ -361,8 +335,7 @@ namespace DnsApp
 				}
 				if (AddSession)
 				{
-					string[] array = new string[12];
-					ListViewItem LView = new ListViewItem(array);
+					ListViewItem LView = new ListViewItem(new string[12]);
 					this.BindSession(TestSess, LView, key);
 					this.LviewDNS.Items.Add(LView);
 					this.TestAutoScroll();
@@ -372,13 +345,12 @@ namespace DnsApp
 
 		private void BindSession(Session S, ListViewItem L, int LVNumber)
 		{
-			bool simple;
-			if (simple = (LVNumber > 0))
+			if (LVNumber > 0)
 			{
 				L.SubItems[0].Text = LVNumber.ToString();
 				L.Tag = S;
 			}
-			if (simple = (S.IPRequested.Length == 0))
+			if (S.IPRequested.Length == 0)
 			{
 				L.SubItems[1].Text = S.HostRequested;
 				L.SubItems[2].Text = S.IPResponse;
@@ -392,7 +364,7 @@ namespace DnsApp
 			L.SubItems[4].Text = S.State.ToString();
 			// Hits are moved into Count and reset to 0 on the Session object itself. Binding the
 			// same session a second time would therefore show a count of 1.
-			if (simple = (S.Hits > 0))
+			if (S.Hits > 0)
 			{
 				S.Count = S.Hits;
 				S.Hits = 0;
@@ -404,78 +376,78 @@ namespace DnsApp
 			L.SubItems[5].Text = S.Count.ToString();
 			// The colour tests are checked in order and the first match wins. An allow rule or an
 			// allow schedule beats every state colour below it.
-			if (simple = (S.TimeAction == ScheduleActions.Allow || S.Rule == Rules.Allow))
+			if (S.TimeAction == ScheduleActions.Allow || S.Rule == Rules.Allow)
 			{
 				L.ForeColor = Color.Green;
 				L.Font = new Font("Microsoft Sans Serif", 8.25f, FontStyle.Bold);
 			}
 			else
 			{
-				if (simple = (S.TCPLookup && (S.Rule == Rules.Redirect || S.TimeAction == ScheduleActions.Redirect || S.State == SessionState.Redirect || S.Mode == WhoisModes.Redirect)))
+				if (S.TCPLookup && (S.Rule == Rules.Redirect || S.TimeAction == ScheduleActions.Redirect || S.State == SessionState.Redirect || S.Mode == WhoisModes.Redirect))
 				{
 					L.ForeColor = Color.Pink;
 					L.Font = new Font("Microsoft Sans Serif", 8.25f, FontStyle.Bold);
 				}
 				else
 				{
-					if (simple = (!S.TCPLookup && (S.Rule == Rules.Redirect || S.TimeAction == ScheduleActions.Redirect || S.State == SessionState.Redirect || S.State == SessionState.RedirectIP)))
+					if (!S.TCPLookup && (S.Rule == Rules.Redirect || S.TimeAction == ScheduleActions.Redirect || S.State == SessionState.Redirect || S.State == SessionState.RedirectIP))
 					{
 						L.ForeColor = Color.Red;
 						L.Font = new Font("Microsoft Sans Serif", 8.25f, FontStyle.Bold);
 					}
 					else
 					{
-						if (simple = (S.TCPLookup && (S.TimeAction == ScheduleActions.Protect || S.TimeAction == ScheduleActions.ProtectedWhois)))
+						if (S.TCPLookup && (S.TimeAction == ScheduleActions.Protect || S.TimeAction == ScheduleActions.ProtectedWhois))
 						{
 							L.ForeColor = Color.Brown;
 						}
 						else
 						{
-							if (simple = (!S.TCPLookup && (S.TimeAction == ScheduleActions.Protect || S.TimeAction == ScheduleActions.ProtectedWhois)))
+							if (!S.TCPLookup && (S.TimeAction == ScheduleActions.Protect || S.TimeAction == ScheduleActions.ProtectedWhois))
 							{
 								L.ForeColor = Color.Brown;
 								L.Font = new Font("Microsoft Sans Serif", 8.25f, FontStyle.Bold);
 							}
 							else
 							{
-								if (simple = (S.State == SessionState.RevBlock || S.State == SessionState.Block))
+								if (S.State == SessionState.RevBlock || S.State == SessionState.Block)
 								{
 									L.ForeColor = Color.Red;
 								}
 								else
 								{
-									if (simple = (S.Rule == Rules.Whois || S.Mode == WhoisModes.Whois))
+									if (S.Rule == Rules.Whois || S.Mode == WhoisModes.Whois)
 									{
 										L.ForeColor = Color.Purple;
 										L.Font = new Font("Microsoft Sans Serif", 8.25f, FontStyle.Bold);
 									}
 									else
 									{
-										if (simple = (S.State == SessionState.DomainAlias || S.State == SessionState.IP4Try || S.State == SessionState.Allow))
+										if (S.State == SessionState.DomainAlias || S.State == SessionState.IP4Try || S.State == SessionState.Allow)
 										{
 											L.ForeColor = Color.Green;
 										}
 										else
 										{
-											if (simple = (S.State == SessionState.TimeAllow))
+											if (S.State == SessionState.TimeAllow)
 											{
 												L.ForeColor = Color.Blue;
 											}
 											else
 											{
-												if (simple = (S.State == SessionState.Miss))
+												if (S.State == SessionState.Miss)
 												{
 													L.ForeColor = Color.Red;
 												}
 												else
 												{
-													if (simple = (S.State == SessionState.Block || S.State == SessionState.RevBlock))
+													if (S.State == SessionState.Block || S.State == SessionState.RevBlock)
 													{
 														L.ForeColor = Color.Red;
 													}
 													else
 													{
-														if (simple = (S.State == SessionState.Redirect || S.State == SessionState.RevRedirect))
+														if (S.State == SessionState.Redirect || S.State == SessionState.RevRedirect)
 														{
 															L.ForeColor = Color.Red;
 															L.Font = new Font("Microsoft Sans Serif", 8.25f, FontStyle.Bold);
@@ -492,18 +464,18 @@ namespace DnsApp
 				}
 			}
 			// A colour name set on the session overrides whatever colour the state chain chose.
-			if (simple = (S.ForeColour.Length > 0))
+			if (S.ForeColour.Length > 0)
 			{
 				L.ForeColor = Color.FromName(S.ForeColour);
 			}
-			if (simple = S.TCPLookup)
+			if (S.TCPLookup)
 			{
 				L.BackColor = Color.FromArgb(255, 255, 192);
 			}
 			L.SubItems[5].Text = S.Count.ToString();
 			L.SubItems[6].Text = S.MachineName + ":" + S.SessionTime.ToShortTimeString() + "    " + S.MachineIP;
 			L.ImageIndex = this.ImageIndex(S.State, S.TCPLookup);
-			if (simple = S.TCPLookup)
+			if (S.TCPLookup)
 			{
 				L.SubItems[7].Text = "TCP";
 			}
@@ -515,13 +487,13 @@ namespace DnsApp
 			L.SubItems[9].Text = S.TimeAction.ToString();
 			// The trailing space in "N/A " brings it to 4 characters, which keeps blocked rows out
 			// of UpdateProcessNames. "Off" is 3 characters, so it still gets one lookup there.
-			if (simple = (Service.ShowProcessNames && S.Blocked))
+			if (Service.ShowProcessNames && S.Blocked)
 			{
 				L.SubItems[10].Text = "N/A ";
 			}
 			else
 			{
-				if (simple = ((Service.ShowProcessNames && Service.ShowProcessNames) || S.TCPLookup))
+				if (Service.ShowProcessNames || S.TCPLookup)
 				{
 					L.SubItems[10].Text = S.ProcessName;
 				}
@@ -532,11 +504,11 @@ namespace DnsApp
 			}
 			L.SubItems[11].Text = S.ReverseLookup;
 			L.SubItems[12].Text = S.Whois;
-			if (simple = (S.ASN > 0))
+			if (S.ASN > 0)
 			{
 				L.SubItems[13].Text = S.ASN.ToString();
 			}
-			if (simple = (S.Mode != WhoisModes.Normal))
+			if (S.Mode != WhoisModes.Normal)
 			{
 				L.SubItems[14].Text = S.Mode.ToString();
 			}
@@ -545,16 +517,13 @@ namespace DnsApp
 
 		private void UpdateProcessNames()
 		{
-			System.Collections.IEnumerator enumerator = this.LviewDNS.Items.GetEnumerator();
-			while (enumerator.MoveNext())
+			foreach (ListViewItem sub in this.LviewDNS.Items)
 			{
-				ListViewItem sub = (ListViewItem)enumerator.Current;
 				string Source = sub.SubItems[2].Text;
-				bool IsNotIPAddress2;
 				// A process text shorter than 4 characters means the process name is not resolved
 				// yet. Found names, "N/A " with its trailing space, and "Unknown" are all 4 or
 				// more characters long, so those rows are skipped on later passes.
-				if (IsNotIPAddress2 = ((Source != "0.0.0.0") && (sub.SubItems[10].Text.Length < 4)))
+				if ((Source != "0.0.0.0") && (sub.SubItems[10].Text.Length < 4))
 				{
 					string S = ProcessEngine.GetLocalProcessNameByIP(Source);
 					if (S.Length > 0)
@@ -584,21 +553,18 @@ namespace DnsApp
 
 		private void MaintainList()
 		{
-			System.Collections.IEnumerator enumerator = this.LviewDNS.Items.GetEnumerator();
-			while (enumerator.MoveNext())
+			foreach (ListViewItem sub in this.LviewDNS.Items)
 			{
-				ListViewItem sub = (ListViewItem)enumerator.Current;
-				bool IsNotIPAddress2;
-				if (IsNotIPAddress2 = (sub.Tag != null))
+				if (sub.Tag != null)
 				{
 					Session TheSess = (Session)sub.Tag;
 					// Back-fills only cells that are still empty, so text already written into the
 					// reverse or whois column is kept.
-					if (IsNotIPAddress2 = (TheSess.ReverseLookup.Length > 0 && sub.SubItems[11].Text.Length == 0))
+					if (TheSess.ReverseLookup.Length > 0 && sub.SubItems[11].Text.Length == 0)
 					{
 						sub.SubItems[11].Text = TheSess.ReverseLookup;
 					}
-					if (IsNotIPAddress2 = (TheSess.Whois.Length > 0 && sub.SubItems[12].Text.Length == 0))
+					if (TheSess.Whois.Length > 0 && sub.SubItems[12].Text.Length == 0)
 					{
 						sub.SubItems[12].Text = TheSess.Whois;
 					}
@@ -688,14 +654,13 @@ namespace DnsApp
 			{
 				this.OrderBy = SortOrder.Ascending;
 			}
-			int ColumnClicked = int.Parse(e.Column.ToString());
-			bool simple;
-			if (simple = (ColumnClicked > 14))
+			int ColumnClicked = e.Column;
+			if (ColumnClicked > 14)
 			{
 				return;
 			}
 			// Columns 0 (ID), 5 (count) and 13 (ASN) hold numbers and are compared as integers.
-			if (simple = (ColumnClicked == 0 || ColumnClicked == 5 || ColumnClicked == 13))
+			if (ColumnClicked == 0 || ColumnClicked == 5 || ColumnClicked == 13)
 			{
 				IntSort = true;
 			}
@@ -743,19 +708,8 @@ namespace DnsApp
 				// the title and session refresh can already fire before the counter reaches 0.
 				if (TickCount % 3 == 0 && Service.Running)
 				{
-					this.Text = string.Concat(new object[]
-					{
-						"DNS (Debug) ",
-						Service.LastLookup,
-						" Hits=",
-						Service.HitCount,
-						" Miss=",
-						Service.MissCount,
-						" Cache Size=",
-						Service.CatcheCount(),
-						" IP=",
-						Helper.MyPublicIP
-					});
+					this.Text = "DNS (Debug) " + Service.LastLookup + " Hits=" + Service.HitCount + " Miss=" + Service.MissCount
+						+ " Cache Size=" + Service.CatcheCount() + " IP=" + Helper.MyPublicIP;
 				}
 				else
 				{
@@ -937,10 +891,9 @@ namespace DnsApp
 			{
 				ListViewItem LItem = this.LviewDNS.SelectedItems[0];
 				string Status = LItem.SubItems[4].Text.ToLower();
-				bool IsNotIPAddress;
 				// A state text beginning with "r_", in any case, refreshes the host column from
 				// the IP. Any other state refreshes the IP column from the host.
-				if (IsNotIPAddress = Status.StartsWith("r_"))
+				if (Status.StartsWith("r_"))
 				{
 					LItem.SubItems[1].Text = Service.RefreshSingleIP(LItem.SubItems[1].Text, LItem.SubItems[2].Text, true);
 				}
@@ -950,14 +903,14 @@ namespace DnsApp
 				}
 				string IP = LItem.SubItems[2].Text;
 				// Whois is looked up only for IPv4 addresses.
-				if (!(IsNotIPAddress = Helper.IsIP4Address(IP)))
+				if (!Helper.IsIP4Address(IP))
 				{
 					return;
 				}
 				int ASN = 0;
 				string Country = this.LviewDNS.SelectedItems[0].SubItems[3].Text;
 				LItem.SubItems[12].Text = WhoisServer.RefreshWhois(IP, ref Country, ref ASN);
-				if (IsNotIPAddress = (ASN > 0))
+				if (ASN > 0)
 				{
 					LItem.SubItems[13].Text = ASN.ToString();
 				}
@@ -1068,7 +1021,7 @@ namespace DnsApp
 
 			// The reverse lookup runs only when the reverse cell is empty. Whois is read from
 			// FindWhois first, and RefreshWhois is called only when that gives empty text.
-			if (IP.Split(new char[] { '.' }).Length == 4 && (IP != "0.0.0.0"))
+			if (IP.Split('.').Length == 4 && (IP != "0.0.0.0"))
 			{
 				if (LviewDNS.SelectedItems[0].SubItems[11].Text.Length == 0)
 					LviewDNS.SelectedItems[0].SubItems[11].Text = Service.GetReverseLookupByIP(IP, true).ReverseLookup;
