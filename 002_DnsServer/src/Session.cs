@@ -39,7 +39,7 @@ namespace DnsServer
         {
             get
             {
-                string Z;
+                string StateName;
 
                 // ServerMsg keys end in the current millisecond, so two messages for the same host
                 // and response rarely share a key and are kept as separate entries instead of
@@ -65,18 +65,18 @@ namespace DnsServer
                 }
 
 
-                Z = State.ToString().ToLower();
+                StateName = State.ToString().ToLower();
 
-                if (Z == "hit" || Z == "r_hit")
-                    Z = "done";  // we use hits a lot and resent them anyway  (use last in done)
+                if (StateName == "hit" || StateName == "r_hit")
+                    StateName = "done";  // we use hits a lot and resent them anyway  (use last in done)
 
 
                 // Forward lookups are keyed on the requested host; reverse lookups, which have
                 // IPRequested set, are keyed on the host that came back instead.
                 if (IPRequested.Length == 0)
-                    return HostRequested + Z + MachineIP + TCPLookup + TimeAction;
+                    return HostRequested + StateName + MachineIP + TCPLookup + TimeAction;
 
-                return HostResponse + Z + MachineIP + TCPLookup + TimeAction;
+                return HostResponse + StateName + MachineIP + TCPLookup + TimeAction;
             }
         }
 
@@ -217,15 +217,15 @@ namespace DnsServer
 
             if (HostRequested.ToLower().IndexOf("in-addr.arpa") > -1)
             {
-                string[] Z = HostRequested.Split('.');
+                string[] Labels = HostRequested.Split('.');
 
-                if (Z.Length < 6)
+                if (Labels.Length < 6)
                 {
                     Service.LogMessage(RemoteEndPoint, "Malformed reverse lookup " + HostRequested, SessionState.Error, "Reverse lookup name has too few labels");
                     return;
                 }
 
-                IPRequested = Z[3] + "." + Z[2] + "." + Z[1] + "." + Z[0];
+                IPRequested = Labels[3] + "." + Labels[2] + "." + Labels[1] + "." + Labels[0];
                 TH = Common.ThreadManager.GetThread(LookupReverse, new ThreadStart(Abort), ThreadPriority.BelowNormal, 30, true, "LookupReverse");  // has to come back to the same UDP-2 thread
             }
             else
@@ -589,11 +589,11 @@ namespace DnsServer
                 else
                 {
                     string Subnet = Helper.ThreeDigitIPAddress(MachineIP);
-                    string[] L = Helper.AllMyIps.Split(',');
-                    foreach (string Z in L)
-                        if (Z.StartsWith(Subnet))
+                    string[] MyIPs = Helper.AllMyIps.Split(',');
+                    foreach (string MyIP in MyIPs)
+                        if (MyIP.StartsWith(Subnet))
                         {
-                            ip = Z;
+                            ip = MyIP;
                             break;
                         }
                 }
@@ -722,8 +722,8 @@ namespace DnsServer
 
 
             // Is it in out own cache ?
-            Service.Lookup Z1 = Service.GetCacheLookup(ShortHostName);
-            IPResponse = Z1.IP1;
+            Service.Lookup Cached = Service.GetCacheLookup(ShortHostName);
+            IPResponse = Cached.IP1;
 
             if (IPResponse.Length > 0)
             {
@@ -747,8 +747,8 @@ namespace DnsServer
                     Blocked = true;
                 }
 
-                Service.BindSessionToLookup(this, Z1);
-                SendMakeLookupReply(Z1, false);
+                Service.BindSessionToLookup(this, Cached);
+                SendMakeLookupReply(Cached, false);
 
                 if (ToolTips.Length == 0)
                     ToolTips = "Dns HIT";

@@ -108,8 +108,8 @@ namespace DnsServer
 						{
 							string Host2 = "Unknown_" + IpRequested.Replace(".", "-");
 							SessionTCP = new Session(Client.Client.RemoteEndPoint, "", IpRequested, "", Host2, SessionState.R_Done, ProcessName, MachineName, UseMySubDomain, 0);
-							Common.WhoJsonItem Item2 = Common.WhoisServer.GetWhois(IpRequested, "", ref RequestFrom, false);
-							Service.BindWhoisToSession(Item2, SessionTCP);
+							Common.WhoJsonItem Item = Common.WhoisServer.GetWhois(IpRequested, "", ref RequestFrom, false);
+							Service.BindWhoisToSession(Item, SessionTCP);
 							SetTCPRulesAction(SessionTCP);
 							http += Host2 + "/Unknown/" + SessionTCP.Rule + "/" + SessionTCP.CountryCode + "/" + SessionTCP.Whois.Replace("/", "") + "/" + SessionTCP.ASN + "/" + SessionTCP.Mode + "</html>";
 						}
@@ -161,14 +161,13 @@ namespace DnsServer
 						}
 					}
 					string reply = "HTTP/1.1 200 OK dns-reply\r\nContent-Length: " + http.Length + "\r\n\r\n" + http;
-					byte[] b = System.Text.Encoding.ASCII.GetBytes(reply); ;
+					byte[] b = System.Text.Encoding.ASCII.GetBytes(reply);
 					try
 					{
 						ns.Write(b, 0, b.Length);
 					}
-					catch (Exception e)
+					catch (Exception)
 					{
-						string hijhiojoj = e.Message;
 					}
 				}
 				if (SessionTCP != null)
@@ -191,9 +190,8 @@ namespace DnsServer
 				{
 					TH.Abort();
 				}
-				catch (Exception e)
+				catch (Exception)
 				{
-					string h = e.Message;
 				}
 			}
 			if (L != null) L.Abort();
@@ -285,8 +283,8 @@ namespace DnsServer
 			if (ForceIP.Length > 0)
 			{
 				Hit = true;
-				Common.WhoJsonItem Item5 = Common.WhoisServer.GetWhois(ForceIP, Host, ref Country, false);
-				return new Service.Lookup(ForceIP, "", Host, Item5.Whois, Item5.ASN, Item5.Mode, LookupTypes.None, Item5.Country);
+				Common.WhoJsonItem Item = Common.WhoisServer.GetWhois(ForceIP, Host, ref Country, false);
+				return new Service.Lookup(ForceIP, "", Host, Item.Whois, Item.ASN, Item.Mode, LookupTypes.None, Item.Country);
 			}
 			Service.Lookup L = Service.GetCacheLookup(Host);
 			if (L.IP1.Length > 0)
@@ -378,9 +376,8 @@ namespace DnsServer
 				{
 					Client = TCPServer.AcceptTcpClient();
 				}
-				catch (Exception e)
+				catch (Exception)
 				{
-					string theKhj = e.Message;
 				}
 				if (!Running) return;
 				DelCallBack(Client);
