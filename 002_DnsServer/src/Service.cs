@@ -15,41 +15,9 @@ namespace DnsServer
 {
     public static class Service
     {
-        private static DelBlockLookup CodeBlockLookup;
         public delegate bool DelBlockLookup(Session oSession);
         public delegate void DelDoneWork(string Name, string Value);
-        public static event DelBlockLookup BlockLookup
-        {
-            add
-            {
-                // Lock-free add: the combined delegate is published only if CodeBlockLookup still
-                // holds the snapshot taken, otherwise the loop retries with the value another
-                // thread stored.
-                DelBlockLookup original = CodeBlockLookup;
-                DelBlockLookup comparand;
-                do
-                {
-                    comparand = original;
-                    DelBlockLookup value2 = (DelBlockLookup) Delegate.Combine(comparand, value);
-                    original = Interlocked.CompareExchange(ref CodeBlockLookup, value2, comparand);
-                }
-                while (original != comparand);
-            }
-            remove
-            {
-                // Lock-free remove, same retry pattern as add; removing a handler that was never
-                // added leaves the field unchanged and the loop ends on the first pass.
-                DelBlockLookup original = CodeBlockLookup;
-                DelBlockLookup comparand;
-                do
-                {
-                    comparand = original;
-                    DelBlockLookup value2 = (DelBlockLookup) Delegate.Remove(comparand, value);
-                    original = Interlocked.CompareExchange(ref CodeBlockLookup, value2, comparand);
-                }
-                while (original != comparand);
-            }
-        }
+        public static event DelBlockLookup BlockLookup;
 
         public static string ProgramName
         {
@@ -139,18 +107,18 @@ namespace DnsServer
                 {
                     foreach (Session session in Sessions.Values)
                     {
-                        bool flag = false;
+                        bool Match = false;
                         // Two sessions match when they resolved to the same IP for the same host,
                         // or the same host for the same requested IP; empty responses never match.
                         if (((session.IPResponse.Length > 0) && (session.IPResponse == oSession.IPResponse)) && (session.HostRequested == oSession.HostRequested))
                         {
-                            flag = true;
+                            Match = true;
                         }
                         if (((session.HostResponse.Length > 0) && (session.HostResponse == oSession.HostResponse)) && (session.IPRequested == oSession.IPRequested))
                         {
-                            flag = true;
+                            Match = true;
                         }
-                        if (flag)
+                        if (Match)
                         {
                             // A TCP hit on a host that was redirected upgrades the existing row to
                             // Bound instead of adding a new one.
@@ -195,7 +163,7 @@ namespace DnsServer
 
         public static Dictionary<int, Session> GetNewSessions()
         {
-            Dictionary<int, Session> dictionary = new Dictionary<int, Session>();
+            Dictionary<int, Session> NewSessions = new Dictionary<int, Session>();
             lock (Sessions)
             {
                 foreach (Session session in Sessions.Values)
@@ -204,12 +172,12 @@ namespace DnsServer
                     // never repeat; Clear resets it to zero.
                     SesssionCount++;
                     session.Clear();
-                    dictionary.Add(SesssionCount, session);
+                    NewSessions.Add(SesssionCount, session);
                 }
                 // The swap happens inside the lock, so no session added by another thread is lost.
                 Sessions = new Dictionary<int, Session>();
             }
-            return dictionary;
+            return NewSessions;
         }
 
         public static DataTable SaveDNSTable(bool ShowMessage)
@@ -262,12 +230,11 @@ namespace DnsServer
             // GetMachineName locks the same object.
             lock (Dic)
             {
-                foreach (string str in Dic.Keys)
+                foreach (string Name in Dic.Keys)
                 {
-                    string str2 = Dic[str];
                     DataRow row = table.NewRow();
-                    row["Name"] = str;
-                    row["Value"] = str2;
+                    row["Name"] = Name;
+                    row["Value"] = Dic[Name];
                     table.Rows.Add(row);
                 }
             }
@@ -406,21 +373,21 @@ namespace DnsServer
                             AddCacheLookup(Helper.MyIP4, Environment.MachineName.ToLower() + "." + Helper.DnsSuffix.ToLower(), LookupTypes.Local, Helper.DnsSuffix, 0, WhoisModes.NA, "", null, null);
                         }
                         LoadDNSLookups();
-                        Dictionary<string, string> dictionary = LoadDic(Helper.RootPath + "MachineNames.xml");
+                        Dictionary<string, string> SavedNames = LoadDic(Helper.RootPath + "MachineNames.xml");
                         // MachineNames is rebuilt from the scheduler's machine list first, then gaps are
                         // filled from the saved file, so live data wins over saved data.
                         MachineNames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                         Dictionary<string, string> machineIPs = TimeSchedules.GetMachineIPs();
                         DNSHelper.LoadHostFileData(true);
-                        foreach (string str in machineIPs.Keys)
+                        foreach (string IP in machineIPs.Keys)
                         {
-                            if (!MachineNames.ContainsKey(str))
+                            if (!MachineNames.ContainsKey(IP))
                             {
-                                MachineNames.Add(str, machineIPs[str]);
+                                MachineNames.Add(IP, machineIPs[IP]);
                             }
                             else
                             {
-                                MachineNames[str] = machineIPs[str];
+                                MachineNames[IP] = machineIPs[IP];
                             }
                         }
                         if (File.Exists(Helper.RootPath + "NoCache.txt"))
@@ -435,16 +402,16 @@ namespace DnsServer
                             {
                             }
                         }
-                        foreach (string str3 in dictionary.Keys)
+                        foreach (string IP in SavedNames.Keys)
                         {
-                            string str4 = dictionary[str3];
+                            string Name = SavedNames[IP];
                             // Saved names that are "unknown" or start with "unknown." are skipped so a
                             // failed earlier resolution is not reloaded as a name.
-                            if ((str4.ToLower() != "unknown") && !str4.ToLower().StartsWith("unknown."))
+                            if ((Name.ToLower() != "unknown") && !Name.ToLower().StartsWith("unknown."))
                             {
-                                if (!MachineNames.ContainsKey(str3))
+                                if (!MachineNames.ContainsKey(IP))
                                 {
-                                    MachineNames.Add(str3, str4);
+                                    MachineNames.Add(IP, Name);
                                 }
                             }
                         }
@@ -464,7 +431,7 @@ namespace DnsServer
 
         public static int UpdateLookupModes(string Whois, WhoisModes Mode)
         {
-            int num = 0;
+            int Count = 0;
             lock (CacheLookup)
             {
                 foreach (Lookup lookup in CacheLookup.Values)
@@ -474,12 +441,12 @@ namespace DnsServer
                     if (lookup.Whois.ToLower() == Whois.ToLower())
                     {
                         lookup.Mode = Mode;
-                        num++;
+                        Count++;
                     }
                 }
             }
             SaveDNSTable(false);
-            return num;
+            return Count;
         }
 
         private static void LoadDNSLookups()
@@ -525,10 +492,10 @@ namespace DnsServer
             dataTable.ReadXml(FileName);
             foreach (DataRow row in dataTable.Rows)
             {
-                string str = row["Name"].ToString();
-                string str2 = row["Value"].ToString();
+                string Name = row["Name"].ToString();
+                string Value = row["Value"].ToString();
                 // Duplicate names in the file make Add throw, which escapes to the caller.
-                dictionary.Add(str, str2);
+                dictionary.Add(Name, Value);
             }
             return dictionary;
         }
@@ -589,7 +556,7 @@ namespace DnsServer
             string LastWhoisMessage = "";
             // Whois is looked up before taking the cache lock so the network wait does not block
             // other cache users.
-            WhoJsonItem item2 = WhoisServer.GetWhois(lookup.IP, lookup.Host, ref LastWhoisMessage, false);
+            WhoJsonItem item = WhoisServer.GetWhois(lookup.IP, lookup.Host, ref LastWhoisMessage, false);
             lock (CacheLookup)
             {
                 RemoveBadItem(lookup.Host);
@@ -606,7 +573,7 @@ namespace DnsServer
                 }
                 // AddCacheLookup takes the same lock again; this is allowed because Monitor locks
                 // are re-entrant on the same thread.
-                AddCacheLookup(lookup, LookupTypes.IP, item2.Whois, item2.ASN, item2.Mode, item2.Country, null);
+                AddCacheLookup(lookup, LookupTypes.IP, item.Whois, item.ASN, item.Mode, item.Country, null);
             }
             return (lookup.IP + " <New");
         }
@@ -635,24 +602,24 @@ namespace DnsServer
 
         internal static bool IsCodeBlockingLookup(Session oSession)
         {
-            bool flag = false;
+            bool Blocked = false;
             // The field is copied to a local so a concurrent remove cannot null it between the
             // check and the call.
-            DelBlockLookup codeBlockLookup = CodeBlockLookup;
-            if (codeBlockLookup != null)
+            DelBlockLookup BlockLookupHandlers = BlockLookup;
+            if (BlockLookupHandlers != null)
             {
                 try
                 {
                     // Any exception thrown by a subscriber is swallowed and the lookup is treated
-                    // as not blocked, since flag stays false.
-                    flag = codeBlockLookup(oSession);
+                    // as not blocked, since Blocked stays false.
+                    Blocked = BlockLookupHandlers(oSession);
                 }
                 catch
                 {
                 }
                 // A session with a requested IP is a reverse lookup, so it is marked R_Block;
                 // otherwise it is a host lookup and marked Block. Existing tool tips are kept.
-                if (flag && (oSession.IPRequested.Length > 0))
+                if (Blocked && (oSession.IPRequested.Length > 0))
                 {
                     oSession.State = SessionState.R_Block;
                     if (oSession.ToolTips.Length == 0)
@@ -661,7 +628,7 @@ namespace DnsServer
                     }
                     oSession.Blocked = true;
                 }
-                else if (flag)
+                else if (Blocked)
                 {
                     oSession.State = SessionState.Block;
                     if (oSession.ToolTips.Length == 0)
@@ -671,7 +638,7 @@ namespace DnsServer
                     oSession.Blocked = true;
                 }
             }
-            return flag;
+            return Blocked;
         }
 
         internal static void RemoveBadItem(string HostOrIP)
@@ -762,11 +729,11 @@ namespace DnsServer
             {
                 // An IP already cached under a non-IP type is promoted to IP type and renamed in
                 // place, instead of getting a second entry.
-                Lookup cacheLookupRerverse = GetCacheLookupRerverse(IP);
-                if ((cacheLookupRerverse.Host.Length > 0) && (cacheLookupRerverse.LookupType != LookupTypes.IP))
+                Lookup Known = GetCacheLookupRerverse(IP);
+                if ((Known.Host.Length > 0) && (Known.LookupType != LookupTypes.IP))
                 {
-                    cacheLookupRerverse.LookupType = LookupTypes.IP;
-                    cacheLookupRerverse.Host = Host;
+                    Known.LookupType = LookupTypes.IP;
+                    Known.Host = Host;
                     return;
                 }
             }
@@ -779,14 +746,14 @@ namespace DnsServer
                 // key first, as RefreshSingleIP does.
                 if (!CacheLookup.ContainsKey(Host))
                 {
-                    Lookup lookup2 = new Lookup(IP, "", Host, Whois, ASN, Mode, LookupType, CountryCode);
+                    Lookup lookup = new Lookup(IP, "", Host, Whois, ASN, Mode, LookupType, CountryCode);
                     MissCount++;
-                    CacheLookup.Add(Host, lookup2);
+                    CacheLookup.Add(Host, lookup);
                     // Reverse lookups run only for outside addresses; addresses on this machine or
                     // subnet are never queried upstream.
                     if (!Helper.IsLocalMachine(IP) && !Helper.IsMySubnet(IP))
                     {
-                        lookup2.StartReverseLookup(DoneWork);
+                        lookup.StartReverseLookup(DoneWork);
                     }
                 }
             }
@@ -799,11 +766,11 @@ namespace DnsServer
             // host in neither slot is compared with the older slot.
             if (Lookup1.Host == Host)
             {
-                span = (TimeSpan) (DateTime.Now - Lookup1.LastUsed);
+                span = DateTime.Now - Lookup1.LastUsed;
             }
             else
             {
-                span = (TimeSpan) (DateTime.Now - Lookup2.LastUsed);
+                span = DateTime.Now - Lookup2.LastUsed;
             }
             return (span.TotalMilliseconds < 200.0);
         }
@@ -829,7 +796,6 @@ namespace DnsServer
             {
                 Host = "BAD_" + IP;
             }
-            Lookup lookup;
             lock (CacheLookup)
             {
                 RemoveChoke(Host);
@@ -843,24 +809,20 @@ namespace DnsServer
                     }
                     return;
                 }
-                using (Dictionary<string, Lookup>.ValueCollection.Enumerator enumerator = CacheLookup.Values.GetEnumerator())
+                foreach (Lookup Known in CacheLookup.Values)
                 {
-                    while (enumerator.MoveNext())
+                    // An IP already known under any host, as current or previous address, is
+                    // not cached again.
+                    if (Known.IP1 == IP)
                     {
-                        lookup = enumerator.Current;
-                        // An IP already known under any host, as current or previous address, is
-                        // not cached again.
-                        if (lookup.IP1 == IP)
-                        {
-                            return;
-                        }
-                        if ((lookup.IP2.Length > 0) && (lookup.IP2 == IP))
-                        {
-                            return;
-                        }
+                        return;
+                    }
+                    if ((Known.IP2.Length > 0) && (Known.IP2 == IP))
+                    {
+                        return;
                     }
                 }
-                lookup = new Lookup(IP, "", Host, Whois, ASN, Mode, LookupTypes.Reverse, CountryCode);
+                Lookup lookup = new Lookup(IP, "", Host, Whois, ASN, Mode, LookupTypes.Reverse, CountryCode);
                 // Placeholder BAD_ names are not shown as a reverse name.
                 if (!Host.ToLower().StartsWith("bad_"))
                 {
@@ -892,13 +854,13 @@ namespace DnsServer
 
         public static void RefreshHostsNow()
         {
-            int num = 0;
+            int Refreshed = 0;
             BullShitReplyTestTime = DateTime.Now;
             // A lookup for a name that should not exist shows whether upstream answers every name;
             // any IP returned is remembered to spot fake replies.
             BullShitReplyIP = SafeGetIP(Helper.CorruptValue("somebullshitname") + ".com", ServerIP, ServerPort).IP;
-            int num2 = 0;
-            Dictionary<string, Lookup> dictionary = new Dictionary<string, Lookup>();
+            int Errors = 0;
+            Dictionary<string, Lookup> Entries = new Dictionary<string, Lookup>();
             if (CacheLookup == null)
             {
                 ReStartCache(false);
@@ -907,12 +869,12 @@ namespace DnsServer
             {
                 // Entries are copied under the lock so the slow refresh loop below runs without
                 // blocking the cache.
-                foreach (string str in CacheLookup.Keys)
+                foreach (string Host in CacheLookup.Keys)
                 {
-                    dictionary.Add(str, CacheLookup[str]);
+                    Entries.Add(Host, CacheLookup[Host]);
                 }
             }
-            foreach (string str2 in dictionary.Keys)
+            foreach (string Host in Entries.Keys)
             {
                 // Stopping the server ends the refresh early but still saves what was updated.
                 if (!Running)
@@ -921,23 +883,23 @@ namespace DnsServer
                     RefreshHostsRunning = false;
                     return;
                 }
-                bool flag = false;
-                Lookup lookup = dictionary[str2];
-                TimeSpan span = (TimeSpan)(DateTime.Now - lookup.LastUpdated);
-                TimeSpan span2 = (TimeSpan)(DateTime.Now - lookup.LastUsed);
+                bool IsLocal = false;
+                Lookup lookup = Entries[Host];
+                TimeSpan SinceUpdated = DateTime.Now - lookup.LastUpdated;
+                TimeSpan SinceUsed = DateTime.Now - lookup.LastUsed;
                 // Entries unused for more than four days are marked deleted; they are left out of
                 // the next save and are not refreshed.
-                if (span2.TotalDays > 4.0)
+                if (SinceUsed.TotalDays > 4.0)
                 {
                     lookup.Deleted = true;
                 }
                 if (Helper.IsLocalMachine(lookup.IP1))
                 {
-                    flag = true;
+                    IsLocal = true;
                 }
                 else if (Helper.IsMySubnet(lookup.IP1))
                 {
-                    flag = true;
+                    IsLocal = true;
                 }
                 if (lookup.LookupType == LookupTypes.Local)
                 {
@@ -959,12 +921,12 @@ namespace DnsServer
                 }
                 // Only public IP entries updated more than six hours ago are queried again,
                 // skipping deleted, local and whois- entries.
-                if (((span.TotalHours > 6.0) && ((lookup.LookupType == LookupTypes.IP) && (!flag && !lookup.Deleted))) && !lookup.Host.ToLower().StartsWith("whois-"))
+                if (((SinceUpdated.TotalHours > 6.0) && ((lookup.LookupType == LookupTypes.IP) && (!IsLocal && !lookup.Deleted))) && !lookup.Host.ToLower().StartsWith("whois-"))
                 {
                     lookup.LastUpdated = DateTime.Now;
                     // Queries are paced: 250 ms apart for the first 50, then 500 ms, to limit load
                     // on the upstream server.
-                    if (num < 50)
+                    if (Refreshed < 50)
                     {
                         Thread.Sleep(250);
                     }
@@ -972,19 +934,19 @@ namespace DnsServer
                     {
                         Thread.Sleep(500);
                     }
-                    string str3 = SafeGetIP(str2, ServerIP, ServerPort).IP;
+                    string NewIP = SafeGetIP(Host, ServerIP, ServerPort).IP;
                     // A reply equal to the fake-reply address is logged and not stored, and the
                     // error counter is left unchanged.
-                    if ((BullShitReplyIP.Length > 0) && (str3 == BullShitReplyIP))
+                    if ((BullShitReplyIP.Length > 0) && (NewIP == BullShitReplyIP))
                     {
-                        LogMessage(null, "DNS sent fake reply for " + str2, SessionState.ServerMsg, "Refresh DNS");
+                        LogMessage(null, "DNS sent fake reply for " + Host, SessionState.ServerMsg, "Refresh DNS");
                     }
-                    else if (str3.Length == 0)
+                    else if (NewIP.Length == 0)
                     {
-                        num2++;
+                        Errors++;
                         // Five empty replies in a row abort the whole refresh; any good reply
                         // resets the count.
-                        if (num2 > 4)
+                        if (Errors > 4)
                         {
                             Helper.ShowMessage("The upstream DNS server has returned too many errors", "Cache Refresh", MessageBoxIcon.Asterisk);
                             RefreshHostsRunning = false;
@@ -993,14 +955,14 @@ namespace DnsServer
                     }
                     else
                     {
-                        num2 = 0;
+                        Errors = 0;
                     }
-                    num++;
+                    Refreshed++;
                     // A reverse name is fetched only when missing or when the last try recorded
                     // whois error 201.
-                    if ((str3.Length > 0) && ((lookup.ReverseLookup.Length == 0) || (lookup.ReverseLookup == "Whois-Error:201")))
+                    if ((NewIP.Length > 0) && ((lookup.ReverseLookup.Length == 0) || (lookup.ReverseLookup == "Whois-Error:201")))
                     {
-                        if (num < 100)
+                        if (Refreshed < 100)
                         {
                             Thread.Sleep(500);
                         }
@@ -1008,25 +970,25 @@ namespace DnsServer
                         {
                             Thread.Sleep(500);
                         }
-                        string str4 = Lookup.GetReverseLookup(str3);
-                        if (str4.Length > 0)
+                        string Reverse = Lookup.GetReverseLookup(NewIP);
+                        if (Reverse.Length > 0)
                         {
-                            lookup.ReverseLookup = str4;
+                            lookup.ReverseLookup = Reverse;
                         }
                     }
-                    if (str3.Length > 0)
+                    if (NewIP.Length > 0)
                     {
                         // On an IP change the old address moves to IP2, so reverse lookups on it
                         // still find this host, and whois is redone for the new address.
-                        if (lookup.IP1 != str3)
+                        if (lookup.IP1 != NewIP)
                         {
-                            LogMessage(null, "Changed " + lookup.Host + " from " + lookup.IP1, SessionState.ServerMsg, "", str3);
+                            LogMessage(null, "Changed " + lookup.Host + " from " + lookup.IP1, SessionState.ServerMsg, "", NewIP);
                             lookup.IP2 = lookup.IP1;
-                            lookup.IP1 = str3;
-                            WhoJsonItem item2 = WhoisServer.GetWhois(lookup.IP1, lookup.Host, ref lookup.CountryCode, UseWhois, new WhoJsonItem.DelDoneWork(lookup.DoneWorkPassOn));
-                            if (item2.Whois.Length > 0)
+                            lookup.IP1 = NewIP;
+                            WhoJsonItem NewWhois = WhoisServer.GetWhois(lookup.IP1, lookup.Host, ref lookup.CountryCode, UseWhois, new WhoJsonItem.DelDoneWork(lookup.DoneWorkPassOn));
+                            if (NewWhois.Whois.Length > 0)
                             {
-                                BindWhoisToLookup(item2, lookup);
+                                BindWhoisToLookup(NewWhois, lookup);
                             }
                         }
                     }
@@ -1034,7 +996,7 @@ namespace DnsServer
             }
             DNSHelper.LoadHostFileData(false);
             SaveDNSTable(true);
-            Helper.ShowMessage("DNS Cache had " + num + " records refreshed", "Cache Refresh", MessageBoxIcon.Asterisk);
+            Helper.ShowMessage("DNS Cache had " + Refreshed + " records refreshed", "Cache Refresh", MessageBoxIcon.Asterisk);
             RefreshHostsRunning = false;
         }
 
@@ -1051,42 +1013,42 @@ namespace DnsServer
 
         public static Lookup GetCacheLookup(string Host)
         {
-            string str;
-            string str3;
-            Lookup lookup2 = new Lookup("", Host);
+            string PublicIP;
+            string Name;
+            Lookup lookup = new Lookup("", Host);
             // Empty names, IPv4 literals, .onion, localhost and .abc names get a made-up entry and
             // never touch the cache.
             if (Host.Length == 0)
             {
-                return lookup2;
+                return lookup;
             }
             if (Helper.IsIP4Address(Host))
             {
-                lookup2.IP1 = Host;
-                return lookup2;
+                lookup.IP1 = Host;
+                return lookup;
             }
             Host = Host.ToLower();
             if (Host.EndsWith(".onion"))
             {
-                lookup2.CountryCode = "N/A";
-                lookup2.ReverseLookup = "Tor Network";
-                lookup2.IP1 = Helper.MyIP4;
-                return lookup2;
+                lookup.CountryCode = "N/A";
+                lookup.ReverseLookup = "Tor Network";
+                lookup.IP1 = Helper.MyIP4;
+                return lookup;
             }
             if ((Host.ToLower() == "local") || (Host.ToLower() == "localhost"))
             {
-                lookup2.CountryCode = "N/A";
-                lookup2.ReverseLookup = "N/A";
-                lookup2.IP1 = "127.0.0.1";
-                return lookup2;
+                lookup.CountryCode = "N/A";
+                lookup.ReverseLookup = "N/A";
+                lookup.IP1 = "127.0.0.1";
+                return lookup;
             }
             if (Host.EndsWith(".abc"))
             {
-                lookup2.CountryCode = "N/A";
-                lookup2.ReverseLookup = "Program Block";
+                lookup.CountryCode = "N/A";
+                lookup.ReverseLookup = "Program Block";
                 // The .abc names always resolve to the block address.
-                lookup2.IP1 = RedirectBlockIP;
-                return lookup2;
+                lookup.IP1 = RedirectBlockIP;
+                return lookup;
             }
             if (LastHostLookup.Host.ToLower() == Host)
             {
@@ -1095,10 +1057,10 @@ namespace DnsServer
             if ((Host == "mypublicip") || Host.StartsWith("mypublicip."))
             {
                 Helper.GetMyPublicIPNow();
-                str = Helper.MyPublicIP;
+                PublicIP = Helper.MyPublicIP;
                 // The default public IP means a live check has not succeeded, so the mapping is
                 // left alone.
-                if (str != "4.3.2.1")
+                if (PublicIP != "4.3.2.1")
                 {
                     if (CacheLookup == null)
                     {
@@ -1108,27 +1070,27 @@ namespace DnsServer
                     {
                         if (CacheLookup.ContainsKey(Host))
                         {
-                            CacheLookup[Host].IP1 = str;
+                            CacheLookup[Host].IP1 = PublicIP;
                         }
                         // When the public IP is new, it is simply added. Otherwise older mypubip
                         // names are removed first so only one machine name claims them.
-                        if (!MachineNames.ContainsKey(str))
+                        if (!MachineNames.ContainsKey(PublicIP))
                         {
-                            AddMachineName(str, Host);
+                            AddMachineName(PublicIP, Host);
                         }
-                        else if (!MachineNames.ContainsKey(str) || (MachineNames[str] != Host))
+                        else if (!MachineNames.ContainsKey(PublicIP) || (MachineNames[PublicIP] != Host))
                         {
                             lock (MachineNames)
                             {
                                 try
                                 {
                                     // The keys are copied first, so every old entry can be removed.
-                                    foreach (string str2 in new List<string>(MachineNames.Keys))
+                                    foreach (string IP in new List<string>(MachineNames.Keys))
                                     {
-                                        str3 = MachineNames[str2];
-                                        if (str3.ToLower().StartsWith("mypubip"))
+                                        Name = MachineNames[IP];
+                                        if (Name.ToLower().StartsWith("mypubip"))
                                         {
-                                            MachineNames.Remove(str2);
+                                            MachineNames.Remove(IP);
                                         }
                                     }
                                 }
@@ -1136,32 +1098,32 @@ namespace DnsServer
                                 {
                                 }
                             }
-                            AddMachineName(str, Host);
+                            AddMachineName(PublicIP, Host);
                         }
                     }
                 }
             }
             if ((Host == "myip") || Host.StartsWith("myip."))
             {
-                lookup2.CountryCode = "N/A";
-                lookup2.ReverseLookup = "Local";
-                lookup2.IP1 = Helper.MyIP4;
-                return lookup2;
+                lookup.CountryCode = "N/A";
+                lookup.ReverseLookup = "Local";
+                lookup.IP1 = Helper.MyIP4;
+                return lookup;
             }
             // Names on the no-cache list are matched with a trailing comma, so the list is
             // expected to be comma-ended; such names always get an empty entry.
             if ((NoCacheList.Length > 0) && (NoCacheList.IndexOf(Host + ",") > -1))
             {
-                return lookup2;
+                return lookup;
             }
             if (CacheLookup == null)
             {
                 ReStartCache(false);
             }
-            TimeSpan span2 = (TimeSpan) (DateTime.Now - BullShitReplyTestTime);
+            TimeSpan SinceTest = DateTime.Now - BullShitReplyTestTime;
             // Fake-reply detection is refreshed at most once an hour. Start and Clear set the last
             // test 58 minutes back, so it runs about two minutes later.
-            if (span2.TotalMinutes > 60.0)
+            if (SinceTest.TotalMinutes > 60.0)
             {
                 BullShitReplyTestTime = DateTime.Now;
                 BullShitReplyIP = SafeGetIP(Helper.CorruptValue("somebullshitname") + ".com", ServerIP, ServerPort).IP;
@@ -1173,32 +1135,32 @@ namespace DnsServer
                     HitCount++;
                     // The cached object itself is returned, so callers that change it change the
                     // cache.
-                    lookup2 = CacheLookup[Host];
-                    lookup2.Hits++;
-                    return lookup2;
+                    lookup = CacheLookup[Host];
+                    lookup.Hits++;
+                    return lookup;
                 }
             }
-            return lookup2;
+            return lookup;
         }
 
         internal static bool TestCanHide(int Hits, DateTime LastUsed)
         {
-            TimeSpan span = (TimeSpan) (DateTime.Now - LastUsed);
+            TimeSpan SinceUsed = DateTime.Now - LastUsed;
             // An entry unused for over 30 minutes is always shown again; otherwise busier entries
             // are hidden, e.g. 3 hits within 5 s or more than 15 hits at any age.
-            if (span.TotalMinutes > 30.0)
+            if (SinceUsed.TotalMinutes > 30.0)
             {
                 return true;
             }
-            if ((Hits > 2) && (span.TotalSeconds < 5.0))
+            if ((Hits > 2) && (SinceUsed.TotalSeconds < 5.0))
             {
                 return false;
             }
-            if ((Hits > 5) && (span.TotalSeconds < 15.0))
+            if ((Hits > 5) && (SinceUsed.TotalSeconds < 15.0))
             {
                 return false;
             }
-            if ((Hits > 8) && (span.TotalSeconds < 60.0))
+            if ((Hits > 8) && (SinceUsed.TotalSeconds < 60.0))
             {
                 return false;
             }
@@ -1254,29 +1216,29 @@ namespace DnsServer
             {
                 ReStartCache(false);
             }
-            Lookup lookup = null;
+            Lookup PreviousIPMatch = null;
             lock (CacheLookup)
             {
-                foreach (Lookup lookup2 in CacheLookup.Values)
+                foreach (Lookup lookup in CacheLookup.Values)
                 {
                     // A current-IP match wins at once; a previous-IP match is used only when no
                     // entry has the IP as current.
-                    if (lookup2.IP1 == IP)
+                    if (lookup.IP1 == IP)
                     {
-                        lookup2.Hits++;
-                        LastIPLookup = lookup2;
-                        return lookup2;
+                        lookup.Hits++;
+                        LastIPLookup = lookup;
+                        return lookup;
                     }
-                    if (lookup2.IP2 == IP)
+                    if (lookup.IP2 == IP)
                     {
-                        lookup = lookup2;
+                        PreviousIPMatch = lookup;
                     }
                 }
-                if (lookup != null)
+                if (PreviousIPMatch != null)
                 {
-                    lookup.Hits++;
-                    LastIPLookup = lookup;
-                    return lookup;
+                    PreviousIPMatch.Hits++;
+                    LastIPLookup = PreviousIPMatch;
+                    return PreviousIPMatch;
                 }
             }
             // A miss returns a new, uncached entry with an empty host.
@@ -1309,11 +1271,11 @@ namespace DnsServer
             }
             if ((hostName.Length == 0) && ((Helper.OriginalDnsIPAddress.Length > 0) && !Helper.IsLocalMachine(Helper.OriginalDnsIPAddress)))
             {
-                hostName = SafeGetHost(LocalMachineIP, Helper.OriginalDnsIPAddress, 0x35).Host;
+                hostName = SafeGetHost(LocalMachineIP, Helper.OriginalDnsIPAddress, 53).Host;
             }
             if ((hostName.Length == 0) && (Helper.DhcpServerIP.Length > 0))
             {
-                hostName = SafeGetHost(LocalMachineIP, Helper.DhcpServerIP, 0x35).Host;
+                hostName = SafeGetHost(LocalMachineIP, Helper.DhcpServerIP, 53).Host;
             }
             // A name equal to the IP counts as no name and is stored as "Unknown".
             if ((hostName.Length == 0) || (hostName == LocalMachineIP))
@@ -1411,7 +1373,6 @@ namespace DnsServer
             ProcessEngine.Clear();
             // This forces a fake-reply test about two minutes after a clear.
             BullShitReplyTestTime = DateTime.Now.AddMinutes(-58.0);
-            string myPublicIP = Helper.MyPublicIP;
             lock (Sessions)
             {
                 Sessions = new Dictionary<int, Session>();
@@ -1450,32 +1411,27 @@ namespace DnsServer
             }
             if (stream.DataAvailable)
             {
-                int availableVals = 0;
-                availableVals = stream.Read(buf, 0, buf.Length);
+                int Length = stream.Read(buf, 0, buf.Length);
 
                 string Host = "";
                 // Lines are split on HTTP's CRLF via a marker character; the URL is the second
                 // word of the request line.
-                string[] strArray = Encoding.ASCII.GetString(buf, 0, availableVals).Replace("\r\n", "¬").Split(new char[] { '¬' });
-                string url = Extentions.ChopOffAfter(Extentions.ChopOffBefore(strArray[0], " "), " ");
-                string[] strArray2 = strArray;
-                int index = 0;
-                while (index < strArray2.Length)
+                string[] Lines = Encoding.ASCII.GetString(buf, 0, Length).Replace("\r\n", "¬").Split(new char[] { '¬' });
+                string url = Extentions.ChopOffAfter(Extentions.ChopOffBefore(Lines[0], " "), " ");
+                foreach (string Line in Lines)
                 {
-                    string str3 = strArray2[index];
-                    if (str3.ToLower().StartsWith("host"))
+                    if (Line.ToLower().StartsWith("host"))
                     {
-                        Host = Extentions.ChopOffBefore(str3, ":");
+                        Host = Extentions.ChopOffBefore(Line, ":");
                     }
-                    index++;
                 }
                 // The host and path are HTML-encoded so the request text cannot inject markup into
                 // the block page.
-                string str4 = "<html>" + BlockServerName + "<br />Blocked&nbsp;" + WebUtility.HtmlEncode(Host + url) + "</html>";
+                string Page = "<html>" + BlockServerName + "<br />Blocked&nbsp;" + WebUtility.HtmlEncode(Host + url) + "</html>";
                 // Content-Length equals the character count; this matches the byte count only
                 // because ASCII encoding is one byte per character.
-                string s = "HTTP/1.1 200 OK\r\nServer: dns-block-reply\r\nContent-Length: " + str4.Length + "\r\nContent-Type: text/html\r\n\r\n" + str4;
-                byte[] bytes = Encoding.ASCII.GetBytes(s);
+                string Reply = "HTTP/1.1 200 OK\r\nServer: dns-block-reply\r\nContent-Length: " + Page.Length + "\r\nContent-Type: text/html\r\n\r\n" + Page;
+                byte[] bytes = Encoding.ASCII.GetBytes(Reply);
                 try
                 {
                     stream.Write(bytes, 0, bytes.Length);
@@ -1492,7 +1448,6 @@ namespace DnsServer
 
         public static void ShowWhoisDetail(string IP)
         {
-            string lastWhoisMessage = "";
             if (Helper.IsIP4Address(IP))
             {
                 WhoJsonItem item = WhoisServer.FindWhois(IP);
@@ -1509,7 +1464,7 @@ namespace DnsServer
 
         private static void xxLoadWhoisDetails()
         {
-            Thread.Sleep(0x1388);
+            Thread.Sleep(5000);
             int newRanges = 0;
             if (IPWhois.Length < 5)
             {
@@ -1518,15 +1473,15 @@ namespace DnsServer
             WhoJsonItem item = WhoisServer.LoadWhoisASNForIP(IPWhois, true, null);
             if (item.ASN > 0)
             {
-                Thread.Sleep(0x1388);
+                Thread.Sleep(5000);
                 newRanges = WhoisServer.LoadWhoisForASN(item.ASN);
                 if (newRanges > 0)
                 {
-                    WhoJsonItem item2 = WhoisServer.FindWhois(IPWhois);
-                    if (item2.Whois.Length > 0)
+                    WhoJsonItem Found = WhoisServer.FindWhois(IPWhois);
+                    if (Found.Whois.Length > 0)
                     {
                         LogMessage(null, "Whois loaded " + newRanges + " address ranges ASN=" + item.ASN, SessionState.ServerMsg, "Whois working OK", IPWhois);
-                        if ((item2.ASN == 0) || (item2.Country.Length == 0))
+                        if ((Found.ASN == 0) || (Found.Country.Length == 0))
                         {
                             WhoisServer.UpdateWhois(IPWhois, item.Whois, item.ASN, item.Country, WhoisModes.NA);
                         }
@@ -1540,10 +1495,10 @@ namespace DnsServer
                         {
                             return;
                         }
-                        string[] strArray = IPWhois.Split(new char[] { '.' });
-                        string str2 = strArray[0] + "." + strArray[1] + "." + strArray[2] + ".0";
-                        string str3 = strArray[0] + "." + strArray[1] + "." + strArray[2] + ".255";
-                        WhoisServer.AddNewLookup(str2, str3, item.Whois, item.ASN, item.Country);
+                        string[] Parts = IPWhois.Split(new char[] { '.' });
+                        string First = Parts[0] + "." + Parts[1] + "." + Parts[2] + ".0";
+                        string Last = Parts[0] + "." + Parts[1] + "." + Parts[2] + ".255";
+                        WhoisServer.AddNewLookup(First, Last, item.Whois, item.ASN, item.Country);
                     }
                 }
                 else if (newRanges == -6)
@@ -1564,7 +1519,7 @@ namespace DnsServer
 
         private static void ProcessTCPDns(TcpClient client)
         {
-            TCPClientDns dns = new TCPClientDns(client);
+            new TCPClientDns(client);
         }
 
         public static void AllowAllProxyServerFor20Seconds()
@@ -1585,8 +1540,8 @@ namespace DnsServer
             WebResponse response = request.GetResponse();
             Stream responseStream = response.GetResponseStream();
             byte[] buffer = new byte[500];
-            int availableVals = responseStream.Read(buffer, 0, buffer.Length);
-            string text = Extentions.ChopOffAfter(Extentions.ChopOffBefore(Encoding.ASCII.GetString(buffer, 0, availableVals).ToLower(), "<html>"), "</html>").Trim();
+            int Length = responseStream.Read(buffer, 0, buffer.Length);
+            string text = Extentions.ChopOffAfter(Extentions.ChopOffBefore(Encoding.ASCII.GetString(buffer, 0, Length).ToLower(), "<html>"), "</html>").Trim();
             if (text == "bad request")
             {
                 // A "bad request" page maps to a fixed address and returns before Close, so the
@@ -1611,7 +1566,6 @@ namespace DnsServer
             {
                 return false;
             }
-            int num;
             try
             {
                 FireWall.AllowThisProgram("udp", "", ClientPort.ToString(), "in");
@@ -1623,8 +1577,8 @@ namespace DnsServer
             {
                 ShowMessage("Could not open UDP port " + ClientPort + " in the firewall", "Firewall", MessageBoxIcon.Asterisk);
             }
-            num = WhoisServer.LoadData(false);
-            LogMessage(null, "Loaded " + num + " Whois records", SessionState.ServerMsg, "", "0.0.0.0");
+            int WhoisCount = WhoisServer.LoadData(false);
+            LogMessage(null, "Loaded " + WhoisCount + " Whois records", SessionState.ServerMsg, "", "0.0.0.0");
             // Removing before adding keeps restarts from attaching the handler twice.
             CountryCodes.ShowMessage -= new CountryCodes.DelShowMessage(Service.CountryCodes_ShowMessage);
             CountryCodes.ShowMessage += new CountryCodes.DelShowMessage(Service.CountryCodes_ShowMessage);
@@ -1651,7 +1605,7 @@ namespace DnsServer
                 L3 = new TCPListen(RedirectBlockIP, 80, "TCP-Block", new DelTcpListen(Service.ProcessTCPBlock));
             }
             // A two-second wait lets the TCP listeners bind before their state is checked.
-            Thread.Sleep(0x7d0);
+            Thread.Sleep(2000);
             if (!L1.Started)
             {
                 LogMessage(null, L1.ErrorMsg(), SessionState.Error, "", "0.0.0.0");
@@ -1776,10 +1730,10 @@ namespace DnsServer
                 LogMessage(null, "Server IP changed from " + dnsAddresses + " back to 127.0.0.1", SessionState.Error, "Set server back as 127.0.0.1", dnsAddresses);
                 DNSHelper.SetDns("127.0.0.1");
             }
-            int num2 = ProcessEngine.CurrentProcessThreadCount();
+            int ThreadCount = ProcessEngine.CurrentProcessThreadCount();
             // More than 55 process threads is treated as stuck listeners and triggers a socket
             // restart.
-            if (num2 > 55)
+            if (ThreadCount > 55)
             {
                 BumpTheServer("Threads too hight");
             }
@@ -1789,14 +1743,14 @@ namespace DnsServer
                 {
                     try
                     {
-                        string str2 = "";
+                        string IP = "";
                         IPHostEntry hostEntry = Dns.GetHostEntry("testingdnsserver." + DateTime.Now.Millisecond + ".com");
                         foreach (IPAddress address in hostEntry.AddressList)
                         {
                             if (address.AddressFamily == AddressFamily.InterNetwork)
                             {
-                                str2 = address.ToString();
-                                if (str2.ToString() == "127.0.0.2")
+                                IP = address.ToString();
+                                if (IP == "127.0.0.2")
                                 {
                                     return;
                                 }
@@ -1804,7 +1758,7 @@ namespace DnsServer
                         }
                         if ((dnsAddresses.Length > 3) && (dnsAddresses.IndexOf("127.0.0.1") == -1))
                         {
-                            LogMessage(null, "testingdnsserver.com returned the wrong IP", SessionState.Error, "IP returned should be 127.0.0.2", str2);
+                            LogMessage(null, "testingdnsserver.com returned the wrong IP", SessionState.Error, "IP returned should be 127.0.0.2", IP);
                         }
                     }
                     catch (Exception)
@@ -1813,9 +1767,8 @@ namespace DnsServer
                         {
                             // After a failure one more probe is made two seconds later; the server
                             // is restarted only if that fails too.
-                            Thread.Sleep(0x7d0);
-                            string hostName = "";
-                            hostName = Dns.GetHostEntry("testingdnsserver." + DateTime.Now.Millisecond + ".net").HostName;
+                            Thread.Sleep(2000);
+                            Dns.GetHostEntry("testingdnsserver." + DateTime.Now.Millisecond + ".net");
                         }
                         catch
                         {
@@ -1828,10 +1781,10 @@ namespace DnsServer
 
         private static int SafeReadRequest(ref byte[] Buf, ref EndPoint RemoteEndPoint)
         {
-            int num = 0;
+            int Length = 0;
             try
             {
-                num = IP4receiveSocket.ReceiveFrom(Buf, ref RemoteEndPoint);
+                Length = IP4receiveSocket.ReceiveFrom(Buf, ref RemoteEndPoint);
             }
             catch (Exception)
             {
@@ -1840,13 +1793,13 @@ namespace DnsServer
                 Thread.Sleep(20);
                 try
                 {
-                    num = IP4receiveSocket.ReceiveFrom(Buf, ref RemoteEndPoint);
+                    Length = IP4receiveSocket.ReceiveFrom(Buf, ref RemoteEndPoint);
                 }
                 catch (Exception)
                 {
                 }
             }
-            return num;
+            return Length;
         }
 
         public static void ListenUDP()
@@ -1870,23 +1823,22 @@ namespace DnsServer
             Starting = false;
             // 1024 bytes holds a normal UDP DNS query; a longer datagram is cut off by
             // ReceiveFrom.
-            byte[] Buf = new byte[0x400];
+            byte[] Buf = new byte[1024];
             string Domain = "";
             while (Running)
             {
-                byte[] destinationArray;
                 EndPoint RemoteEndPoint = new IPEndPoint(address, 0);
                 int length = SafeReadRequest(ref Buf, ref RemoteEndPoint);
                 if (length > 0)
                 {
                     // A copy sized to the datagram is passed on, since Buf is reused for the next
                     // receive.
-                    destinationArray = new byte[length];
-                    Buffer.BlockCopy(Buf, 0, destinationArray, 0, length);
-                    Domain = DNSHelper.GetDomain(destinationArray, RemoteEndPoint);
+                    byte[] Request = new byte[length];
+                    Buffer.BlockCopy(Buf, 0, Request, 0, length);
+                    Domain = DNSHelper.GetDomain(Request, RemoteEndPoint);
                     if (Domain.StartsWith("testingdnsserver."))
                     {
-                        MemoryStream stream = DNSHelper.MakeHead(destinationArray);
+                        MemoryStream stream = DNSHelper.MakeHead(Request);
                         byte[] question = DNSHelper.GetQuestion(Domain);
                         stream.Write(question, 0, question.Length);
                         byte[] dnsPackage = DNSHelper.AppendFooter(stream, "127.0.0.2");
@@ -1904,7 +1856,7 @@ namespace DnsServer
                         Lookup1.LastUsed = DateTime.Now;
                         // Constructing the Session handles the request; the object is not kept
                         // here.
-                        Session session = new Session(RemoteEndPoint, destinationArray, Domain);
+                        new Session(RemoteEndPoint, Request, Domain);
                     }
                     else
                     {
@@ -2089,7 +2041,7 @@ namespace DnsServer
                     // stays empty.
                     if (Service.Running)
                     {
-                        this.TH = ThreadManager.GetThread(new ThreadStart(this.DoReverseLookupNow), new ThreadStart(this.Abort), ThreadPriority.BelowNormal, 0x1e, true, "ReverseLookup");
+                        this.TH = ThreadManager.GetThread(new ThreadStart(this.DoReverseLookupNow), new ThreadStart(this.Abort), ThreadPriority.BelowNormal, 30, true, "ReverseLookup");
                     }
                 }
             }
@@ -2101,10 +2053,10 @@ namespace DnsServer
                 // whois is on.
                 if ((this.Host.Length > 2) && (Service.UseWhois && this.ReverseLookup.ToUpper().StartsWith("BAD_")))
                 {
-                    string str = WhoisServer.ReverseLookup(this.Host, this.IP1);
-                    if (str.Length > 0)
+                    string WhoisName = WhoisServer.ReverseLookup(this.Host, this.IP1);
+                    if (WhoisName.Length > 0)
                     {
-                        this.ReverseLookup = str;
+                        this.ReverseLookup = WhoisName;
                     }
                 }
                 if ((this.DoneWork != null) && (this.ReverseLookup.Length > 0))
