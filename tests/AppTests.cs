@@ -70,7 +70,7 @@ namespace DnsApp.Tests
             string Opened = Path.Combine(TestEnv.Run, "opened.txt");
             File.Delete(Opened);
             using (FrmDNS F = new FrmDNS()) TestEnv.Call(F, "ButHelp_Click");
-            TestEnv.WaitFor(() => File.Exists(Opened));
+            TestEnv.WaitFor(() => File.Exists(Opened) && File.ReadAllText(Opened).Length > 0);
             Assert.Contains("/mnt/HelpDns.txt", File.ReadAllText(Opened));
             Assert.True(File.Exists("/mnt/HelpDns.txt"));
         }
