@@ -333,7 +333,6 @@ public static class CountryCodes
         {
             NeedToSleep = true;
             LoadingNewCountry = true;
-            string URL = CountryCodeUrl + IP;
             Body=TalkToServer(IP, true);
             LoadingNewCountry = false;
         }
@@ -427,7 +426,7 @@ public static class CountryCodes
         Host = Host.ChopOffAfter(":");
         try
         {
-            IPAddress Ip = IPAddress.Parse(Host);
+            IPAddress.Parse(Host);
             return true;
         }
         catch { }
@@ -478,8 +477,8 @@ public static class CountryCodes
             C3 = Row["C3"].ToString();
             Country = Row["C"].ToString();
 
-            IP = Helper.Long2IP((long)FromIP);
-            IPTo = Helper.Long2IP((long)ToIP);
+            IP = Helper.Long2IP(FromIP);
+            IPTo = Helper.Long2IP(ToIP);
             if (!IP.EndsWith(".0"))
             {
                 IP =Helper.ThreeDigitIPAddress(IP) + "0";
@@ -496,8 +495,8 @@ public static class CountryCodes
         }
         public void Refresh()
         {
-            IP = Helper.Long2IP((long)FromIP);
-            IPTo = Helper.Long2IP((long)ToIP);
+            IP = Helper.Long2IP(FromIP);
+            IPTo = Helper.Long2IP(ToIP);
             RangeSize = ToIP - FromIP + 1;
         }
         public CountryItem(string ip, long rangeSize, string c2)
@@ -597,7 +596,7 @@ public static class CountryCodes
                     {
                         CountryItem Info2 = new CountryItem(Row);
 
-                        Total += (long)Info2.RangeSize;
+                        Total += Info2.RangeSize;
                     }
                     if (Total <= RangeSize)
                     {
@@ -736,8 +735,8 @@ public static class CountryCodes
     public static void GetNewCountryIP(string IP, string Host)
     {
         // The thread gets its own target, so a second call before it runs does not replace it.
-        string WID = "";
-        WhoJsonItem Info = WhoisServer.GetWhois(IP, Host, ref WID, false);
+        string Country = "";
+        WhoisServer.GetWhois(IP, Host, ref Country, false);
         Thread T = new Thread(() => GetNewCountryIPNow(IP, Host));
         T.Start(); 
     }

@@ -481,9 +481,8 @@ public static class Helper
             while (!reader.EndOfStream)
                 Results.AppendLine(reader.ReadLine());
         }
-        catch(Exception Error)
+        catch(Exception)
         {
-            string K=Error.Message;
             return("");
         }
         finally
@@ -551,7 +550,7 @@ public static class Helper
                     {//Line Feed + Carage Return
                         // A CR followed by LF becomes Environment.NewLine. A CR on its own, or an
                         // LF on its own, is dropped.
-                        PostData += Environment.NewLine;;
+                        PostData += Environment.NewLine;
                     }
                     else
                     {
@@ -683,8 +682,8 @@ public static class Helper
     }
     public static long IPtoLonger(string IP)
     {
-        string AAA=IP.ChopOffAfter(":");
-        string[] Ps = AAA.Split( new Char [] { '.' });
+        string NoPort=IP.ChopOffAfter(":");
+        string[] Ps = NoPort.Split( new Char [] { '.' });
         // Returns 0 when there are not exactly four parts or the text ends with a dot. Callers
         // comparing ranges therefore see such input as 0.0.0.0.
         if(Ps.Length!=4 || IP.EndsWith("."))return(0);
@@ -829,7 +828,7 @@ public static class Helper
     public static void AddToMyIPs(string IP4or6, bool IsDnsEligible)
     {
         //Return if already set
-        string IP=IP4or6.ToString().Trim();
+        string IP=IP4or6.Trim();
         // A "%zone" suffix is removed before the duplicate check, so "addr%12" and "addr" count as
         // the same address.
         int Nad=IP.IndexOf("%");
@@ -879,9 +878,8 @@ public static class Helper
 				}
 
 
-            foreach (UnicastIPAddressInformation ipAddrInfo in ipp.UnicastAddresses)
+            foreach (UnicastIPAddressInformation addr in ipp.UnicastAddresses)
             {
-                UnicastIPAddressInformation addr = ipAddrInfo;
                 AddToMyIPs(addr.Address.ToString(), addr.IsDnsEligible);
                 
 
@@ -900,9 +898,8 @@ public static class Helper
             }
             if(ipp.DhcpServerAddresses.Count>0)
             {
-                foreach (UnicastIPAddressInformation ipAddrInfo in ipp.UnicastAddresses)
+                foreach (UnicastIPAddressInformation addr in ipp.UnicastAddresses)
                 {
-                    UnicastIPAddressInformation addr = ipAddrInfo;
                     // On adapters with a DHCP server, the last IPv4 unicast address overrides any
                     // earlier choice.
                     if(IsIP4Address(addr.Address.ToString()))M_MyIP4= addr.Address.ToString();

@@ -119,7 +119,7 @@ public static class TimeSchedules {
     // One load at a time, so two first lookups never write the new file together.
     lock (LoadLock) {
       LoadingData = true;
-      Dictionary<string, TimeSchedule> d = new Dictionary<string, TimeSchedule>();
+      Dictionary<string, TimeSchedule> NewSchedules = new Dictionary<string, TimeSchedule>();
       DataTable DT = new DataTable("Data");
       if (!File.Exists(FileName)){
 
@@ -152,22 +152,21 @@ public static class TimeSchedules {
         System.Threading.Thread.Sleep(500);
       } else DT.ReadXml(FileName);
 
-      foreach (object o in DT.Rows) {
-        DataRow DR = (DataRow)o;
-        ScheduleActions s = ScheduleActions.None;
+      foreach (DataRow DR in DT.Rows) {
+        ScheduleActions Action = ScheduleActions.None;
         try {
-         s = (ScheduleActions)Enum.Parse(typeof(ScheduleActions), DR["Action"].ToString());
+         Action = (ScheduleActions)Enum.Parse(typeof(ScheduleActions), DR["Action"].ToString());
         } catch {
         }
 
         // StartTime and EndTime must be decimal columns; the cast fails on other types. A row with
         // an empty time has no window and is left out.
         if (DR["StartTime"] == DBNull.Value || DR["EndTime"] == DBNull.Value) continue;
-        TimeSchedule t = new TimeSchedule(DR["IP"].ToString(), DR["MachineName"].ToString(), (decimal)DR["StartTime"], (decimal)DR["EndTime"], s, DR["Flags"].ToString());
+        TimeSchedule Schedule = new TimeSchedule(DR["IP"].ToString(), DR["MachineName"].ToString(), (decimal)DR["StartTime"], (decimal)DR["EndTime"], Action, DR["Flags"].ToString());
         // Keys are the row count as a string, so insertion order matches file order.
-        d.Add(d.Count.ToString(), t);
+        NewSchedules.Add(NewSchedules.Count.ToString(), Schedule);
       }
-      Schedules = d;
+      Schedules = NewSchedules;
       LoadingData = false;
       return DT;
     }

@@ -117,12 +117,10 @@ public static class TrackProtectionList
     {
         // An empty Digit would match every line starting with a space, so it is refused.
         if (Digit.Length == 0) return false;
-        string t = "";
         if (Lines == null) Lines = File.ReadAllLines(FileName);
         foreach (string LineText in Lines)
         {
-            t = LineText;
-            string Line = t.ChopOffAfter("#").Trim().ToLower();
+            string Line = LineText.ChopOffAfter("#").Trim().ToLower();
             if (Line.StartsWith(Digit + " "))
                 if (Line.IndexOf(Host) > -1)
                 {
@@ -146,36 +144,35 @@ public static class TrackProtectionList
         // CreateText truncates the file, so every line, matched or not, has to be written back in
         // the loop below.
         StreamWriter TxtFile = File.CreateText(FileName);
-        string t, t1, rm;
+        string Line, RuleText;
         foreach (string LineText in Lines)
         {
-            t = LineText;
-            t1 = t;
+            Line = LineText;
 
             //Remove the start of a line, when checking if it has the Host on the line
-            rm = t1.Replace(Digit + " ", "");
-            rm = rm.ChopOffAfter("#").Trim().ToLower();
+            RuleText = LineText.Replace(Digit + " ", "");
+            RuleText = RuleText.ChopOffAfter("#").Trim().ToLower();
 
             //Check this rule matches the Host check before this, the IndexOf tells us if its the same or a subdomain of the blocked host
-            if (t1.ToLower().StartsWith(Digit + " " + Host))
+            if (LineText.ToLower().StartsWith(Digit + " " + Host))
             {
                 // Rules are disabled by prefixing "#", never deleted, so the file keeps them for
                 // reference.
-                t = "#" + t;    //Comment out code
+                Line = "#" + Line;    //Comment out code
                 Res = true;
             }
-            else if (t1.ToLower().StartsWith(Digit + " "))
+            else if (LineText.ToLower().StartsWith(Digit + " "))
             {
                 // A rule whose host is part of the given host is disabled too, so removing
                 // "ads.example.com" also disables "-d example.com". The test uses the rule text
                 // with any words still attached.
-                if (Host.IndexOf(rm) > -1)
+                if (Host.IndexOf(RuleText) > -1)
                 {
-                    t = "#" + t;    //Comment out code
+                    Line = "#" + Line;    //Comment out code
                     Res = true;
                 }
             }
-            TxtFile.WriteLine(t);
+            TxtFile.WriteLine(Line);
         }
         TxtFile.Close();
         Thread.Sleep(200);  //normaly 10 mili sec

@@ -140,13 +140,12 @@ namespace Common
 
             if (NetRange.IndexOf("/") > -1)
             {
-                int ddd = 0; string StringNetRange=""; string[] Parts = NetRange.Replace ("/",".").Trim().Split('.');
+                int MaskBits = 0; string StringNetRange=""; string[] Parts = NetRange.Replace ("/",".").Trim().Split('.');
                 
-                string s=Parts[Parts.Length-1];
-                if (!int.TryParse (s, out ddd)) { Whois = "Error"; return; }
+                if (!int.TryParse (Parts[Parts.Length-1], out MaskBits)) { Whois = "Error"; return; }
 
-                long NumberOfIPsInThisNetmaskgs = Helper.SubNetSize(ddd);
-                if (NumberOfIPsInThisNetmaskgs == 0) { Whois = "Error"; return; }
+                long NumberOfIPsInThisNetmask = Helper.SubNetSize(MaskBits);
+                if (NumberOfIPsInThisNetmask == 0) { Whois = "Error"; return; }
                 if (Parts.Length == 3) 
                 {  
                     StringNetRange = Parts[0]+"."+Parts[1]+ ".0.0";
@@ -161,7 +160,7 @@ namespace Common
                 }
 
                 long IPFrom = Helper.IPtoLonger(StringNetRange);
-                long IPto = IPFrom + NumberOfIPsInThisNetmaskgs - 1; // the last address of the netmask
+                long IPto = IPFrom + NumberOfIPsInThisNetmask - 1; // the last address of the netmask
                 NetRange = Helper.Long2IP(IPFrom) + " - " + Helper.Long2IP(IPto);
 
             }
@@ -228,5 +227,5 @@ namespace Common
             }
 
         }
-    } // class WhoItem
+    } // class WhoJsonItem
 }
