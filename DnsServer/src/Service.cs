@@ -289,7 +289,7 @@ namespace DnsServer
             }
             if (UseWhois)
             {
-                W = WhoisServer.GetWhois(IP, Host, ref LastWhoisMessage, true, new WhoJsonItem.DelDoneWork(S.DoneWork));
+                W = WhoisServer.GetWhois(IP, Host, ref LastWhoisMessage, true, S.DoneWork);
             }
             // When whois is off, W stays the empty item made above, so the session gets blank
             // whois fields.
@@ -848,7 +848,7 @@ namespace DnsServer
                 // The flag is set before the thread is started, so a second call right after the
                 // first cannot start two refreshes.
                 RefreshHostsRunning = true;
-                ThreadManager.GetThread(new ThreadStart(Service.RefreshHostsNow), ThreadPriority.Normal, 30, true, "RefreshHostsNow");
+                ThreadManager.GetThread(RefreshHostsNow, ThreadPriority.Normal, 30, true, "RefreshHostsNow");
             }
         }
 
@@ -913,7 +913,7 @@ namespace DnsServer
                 {
                     // CountryCode is passed by reference, so the whois call can write the country
                     // straight into the entry.
-                    WhoJsonItem whois = WhoisServer.GetWhois(lookup.IP1, lookup.Host, ref lookup.CountryCode, UseWhois, new WhoJsonItem.DelDoneWork(lookup.DoneWorkPassOn));
+                    WhoJsonItem whois = WhoisServer.GetWhois(lookup.IP1, lookup.Host, ref lookup.CountryCode, UseWhois, lookup.DoneWorkPassOn);
                     if (whois.Whois.Length > 0)
                     {
                         BindWhoisToLookup(whois, lookup);
@@ -985,7 +985,7 @@ namespace DnsServer
                             LogMessage(null, "Changed " + lookup.Host + " from " + lookup.IP1, SessionState.ServerMsg, "", NewIP);
                             lookup.IP2 = lookup.IP1;
                             lookup.IP1 = NewIP;
-                            WhoJsonItem NewWhois = WhoisServer.GetWhois(lookup.IP1, lookup.Host, ref lookup.CountryCode, UseWhois, new WhoJsonItem.DelDoneWork(lookup.DoneWorkPassOn));
+                            WhoJsonItem NewWhois = WhoisServer.GetWhois(lookup.IP1, lookup.Host, ref lookup.CountryCode, UseWhois, lookup.DoneWorkPassOn);
                             if (NewWhois.Whois.Length > 0)
                             {
                                 BindWhoisToLookup(NewWhois, lookup);
@@ -1248,12 +1248,12 @@ namespace DnsServer
         internal static DNSLookup SafeGetIP(string Host, string ServerIP, int ServerPort)
         {
             // Attempts fixed at 1.
-            return DNSClient.DNSLookup(Host, ServerIP, ServerPort, new DNSClient.DelLateReply(Service.LateDnsClientReply), 1, true);
+            return DNSClient.DNSLookup(Host, ServerIP, ServerPort, LateDnsClientReply, 1, true);
         }
 
         internal static DNSLookup SafeGetHost(string IP, string ServerIP, int ServerPort)
         {
-            return DNSClient.DNSLookup(IP, ServerIP, ServerPort, new DNSClient.DelLateReply(Service.LateDnsClientReply), 1, true);
+            return DNSClient.DNSLookup(IP, ServerIP, ServerPort, LateDnsClientReply, 1, true);
         }
 
         private static void GetLocalHost(string LocalMachineIP)
@@ -1580,12 +1580,12 @@ namespace DnsServer
             int WhoisCount = WhoisServer.LoadData(false);
             LogMessage(null, "Loaded " + WhoisCount + " Whois records", SessionState.ServerMsg, "", "0.0.0.0");
             // Removing before adding keeps restarts from attaching the handler twice.
-            CountryCodes.ShowMessage -= new CountryCodes.DelShowMessage(Service.CountryCodes_ShowMessage);
-            CountryCodes.ShowMessage += new CountryCodes.DelShowMessage(Service.CountryCodes_ShowMessage);
+            CountryCodes.ShowMessage -= CountryCodes_ShowMessage;
+            CountryCodes.ShowMessage += CountryCodes_ShowMessage;
             CountryCodes.Start();
             Helper.GetDnsSuffix();
             WhoisServer.MySubnet = Helper.ThreeDigitIPAddress(Helper.MyIP4);
-            WhoisServer.WhoisCallbackMessage = new WhoJsonItem.DelDoneWork(Service.WhoisMessage);
+            WhoisServer.WhoisCallbackMessage = WhoisMessage;
             Starting = true;
             BullShitReplyTestTime = DateTime.Now.AddMinutes(-58.0);
             // The system DNS is pointed at this server before the listener starts, so there is a
@@ -1594,15 +1594,15 @@ namespace DnsServer
             // Running must be true before the UDP thread starts because ListenUDP exits as soon as
             // it sees false.
             Running = true;
-            THDns = new Thread(new ThreadStart(Service.ListenUDP));
+            THDns = new Thread(ListenUDP);
             THDns.Priority = ThreadPriority.AboveNormal;
             THDns.Start();
             Thread.Sleep(200);
-            L1 = new TCPListen("127.0.0.1", ClientPort, "TCP-Dns", new DelTcpListen(Service.ProcessTCPDns));
-            L2 = new TCPListen(Helper.MyIP4, ClientPort, "TCP-Dns", new DelTcpListen(Service.ProcessTCPDns));
+            L1 = new TCPListen("127.0.0.1", ClientPort, "TCP-Dns", ProcessTCPDns);
+            L2 = new TCPListen(Helper.MyIP4, ClientPort, "TCP-Dns", ProcessTCPDns);
             if (RunBlockServer)
             {
-                L3 = new TCPListen(RedirectBlockIP, 80, "TCP-Block", new DelTcpListen(Service.ProcessTCPBlock));
+                L3 = new TCPListen(RedirectBlockIP, 80, "TCP-Block", ProcessTCPBlock);
             }
             // A two-second wait lets the TCP listeners bind before their state is checked.
             Thread.Sleep(2000);
@@ -1711,14 +1711,14 @@ namespace DnsServer
             catch
             {
             }
-            THDns = new Thread(new ThreadStart(Service.ListenUDP));
+            THDns = new Thread(ListenUDP);
             THDns.Priority = ThreadPriority.AboveNormal;
             THDns.Start();
         }
 
         public static bool CheckRunning()
         {
-            Thread thread = new Thread(new ThreadStart(Service.CheckRunningNow));
+            Thread thread = new Thread(CheckRunningNow);
             thread.Start();
             return true;
         }
@@ -2041,7 +2041,7 @@ namespace DnsServer
                     // stays empty.
                     if (Service.Running)
                     {
-                        this.TH = ThreadManager.GetThread(new ThreadStart(this.DoReverseLookupNow), new ThreadStart(this.Abort), ThreadPriority.BelowNormal, 30, true, "ReverseLookup");
+                        this.TH = ThreadManager.GetThread(this.DoReverseLookupNow, this.Abort, ThreadPriority.BelowNormal, 30, true, "ReverseLookup");
                     }
                 }
             }
@@ -2091,7 +2091,7 @@ namespace DnsServer
             {
                 if (Service.UseWhois && (this.Whois.Length == 0))
                 {
-                    WhoJsonItem item = WhoisServer.GetWhois(this.IP1, this.Host, ref this.CountryCode, true, new WhoJsonItem.DelDoneWork(this.DoneWorkPassOn));
+                    WhoJsonItem item = WhoisServer.GetWhois(this.IP1, this.Host, ref this.CountryCode, true, this.DoneWorkPassOn);
                     Service.BindWhoisToLookup(item, this);
                     if ((this.DoneWork != null) && (this.Whois.Length > 0))
                     {
