@@ -318,10 +318,7 @@ namespace DnsServer
             L.Mode = W.Mode;
         }
 
-        /// <summary>
-        /// Despite the name, data flows from the lookup L into the session S.
-        /// </summary>
-        public static void BindSessionToLookup(Session S, Lookup L)
+        public static void BindLookupToSession(Session S, Lookup L)
         {
             S.Whois = L.Whois;
             S.CountryCode = L.CountryCode;

@@ -747,7 +747,7 @@ namespace DnsServer
                     Blocked = true;
                 }
 
-                Service.BindSessionToLookup(this, Cached);
+                Service.BindLookupToSession(this, Cached);
                 SendMakeLookupReply(Cached, false);
 
                 if (ToolTips.Length == 0)

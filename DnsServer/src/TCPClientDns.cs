@@ -98,7 +98,7 @@ namespace DnsServer
 						{
 							if (LookupOK) SessionTCP = new Session(Client.Client.RemoteEndPoint, "", IpRequested, "", L.Host, SessionState.R_Hit, ProcessName, MachineName, UseMySubDomain, DnsMsgSec);
 							else SessionTCP = new Session(Client.Client.RemoteEndPoint, "", IpRequested, "", L.Host, SessionState.R_Done, ProcessName, MachineName, UseMySubDomain, 0);
-							Service.BindSessionToLookup(SessionTCP, L);
+							Service.BindLookupToSession(SessionTCP, L);
 							if (L.ReverseLookup.Length == 0 && L.Host.ToLower().StartsWith("bad_"))
 								SessionTCP.ReverseLookup = L.Host;
 							SetTCPRulesAction(SessionTCP);
@@ -144,7 +144,7 @@ namespace DnsServer
 								SessionTCP.IPResponse = Service.RedirectBlockIP;
 								L.IP1 = Service.RedirectBlockIP;
 							}
-							Service.BindSessionToLookup(SessionTCP, L);
+							Service.BindLookupToSession(SessionTCP, L);
 							SetTCPRulesAction(SessionTCP);
 							http += L.IP1 + "/" + SessionTCP.ReverseLookup.Replace("/", "") + "/" + SessionTCP.Rule + "/" + SessionTCP.CountryCode + "/" + SessionTCP.Whois.Replace("/", "") + "/" + SessionTCP.ASN + "/" + SessionTCP.Mode + "</html>";
 						}
