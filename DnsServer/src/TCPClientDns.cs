@@ -42,7 +42,6 @@ namespace DnsServer
 					string http = "";
 					string RequestFrom = "";
 					int Length = ns.Read(buffer, 0, buffer.Length);
-					Common.WhoJsonItem ItemLocal = new Common.WhoJsonItem("1.2.3.4", "None", "", 0, "", null, false);
 					string Request = System.Text.Encoding.ASCII.GetString(buffer, 0, Length).ChopOffBefore("://");
 					string[] sp = Request.Split('/');
 					if (sp.Length < 3)
